@@ -1,0 +1,19 @@
+namespace BSL_Tools
+{
+  using System.Windows;
+  using System.Windows.Media;
+
+  public class LogEntry
+  {
+    public class MyText
+    {
+      public string Content { get; set; }
+
+      public SolidColorBrush Foreground { get; set; }
+    }
+
+    public MyText header { get; set; }
+
+    public MyText text { get; set; }
+  }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Xml.Linq;
+
+namespace BSL_Tools.Settings
+{
+    public class TargetConfig
+    {
+        public string ID { get; set; }
+        public string Name { get; set; }
+        public string RAM { get; set; }
+        public string NVM { get; set; }
+
+        public bool Is8Bit { get; set; }
+        public bool IsFast { get; set; }
+        public BslProtocol BslProtocol { get; set; }
+        public uint Protection { get; set; }
+        public string Passphrase { get; set; }
+
+        public TargetConfig(XElement targetConfig)
+        {
+            uint protocol;
+
+            ID = targetConfig.Attribute("ID").Value;
+            Name = targetConfig.Attribute("NAME").Value;
+            RAM = targetConfig.Attribute("RAM").Value;
+            NVM = targetConfig.Attribute("NVM").Value;
+            Is8Bit = targetConfig.Attribute("MC8BIT").Value == "1";
+            IsFast = targetConfig.Attribute("FAST").Value == "1";
+
+            if (!UInt32.TryParse(targetConfig.Attribute("BSL").Value, out protocol))
+                protocol = 1;
+
+            switch(protocol)
+            {
+                case 2:
+                    BslProtocol = BslProtocol.V2;
+                    break;
+                default:
+                    BslProtocol = BslProtocol.V1;
+                    break;
+            }
+
+            if (!UInt32.TryParse(targetConfig.Attribute("PROTECT").Value, out protocol))
+                protocol = 0;
+
+            if (protocol > 7)
+                protocol = 0;
+
+            Protection = protocol;
+            Passphrase = targetConfig.Attribute("PASS").Value;
+        }
+    };
+}
