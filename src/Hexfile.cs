@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 
-using AppComponents;
+using static AppComponents;
 
 	/// <summary>
 	/// Contains contents from an Intel hex text file 

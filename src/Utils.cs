@@ -3,7 +3,6 @@
  * of 32-bit values.
  */
 using System;
-using System.Windows.Controls;
 
 namespace BSL_Tools
 {

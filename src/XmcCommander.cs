@@ -3,7 +3,7 @@ using System.Text;
 using System.Threading;
 using System.Diagnostics;
 
-using static AppComponents;
+using static BSL_Tools.AppComponents;
 using BSL_Tools.Settings;
 
 namespace BSL_Tools
@@ -721,16 +721,16 @@ namespace BSL_Tools
             buf[0] = 0x01;
             buf[1] = 0x02;
             buf[2] = nad;
-            Uint32ToBytes((uint)BslConfiguration.Baudrate, buf, 4);
+            Uint32ToBytes((uint)AppComponents.BslConfiguration.Baudrate, buf, 4);
             buf[9] = 1;     // BSL_ApplyBaudrate
-            switch (BslConfiguration.ConnectionMode)
+            switch (AppComponents.BslConfiguration.ConnectionMode)
             {
                 case ConnectionMode.NormalLIN:
                     buf[3] = 1;     // BSL_LIN_PROTOCOL
                     break;
                 case ConnectionMode.FastLIN:
                     buf[3] = 1;     // BSL_LIN_PROTOCOL
-                    if (BslConfiguration.Is8Bit)
+                    if (AppComponents.BslConfiguration.Is8Bit)
                         Uint32ToBytes(9600, buf, 4);
                     break;
                 case ConnectionMode.FastLINOnly:

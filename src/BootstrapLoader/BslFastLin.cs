@@ -21,10 +21,10 @@ namespace BSL_Tools.BootstrapLoader {
       // Fast LIN
       FGen.Reset();
 
-      FGen.AddFrame(BasicFrame.FrameType.Set, new byte[] { 0, 0, 16, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max50Ms, false);
-      FGen.AddFrame(BasicFrame.FrameType.Set, new byte[] { 0, 192, 3, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max1Ms, false);
+      FGen.AddFrame(BasicFrame.FrameType.Special, new byte[] { 0, 0, 16, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max50Ms, false);
+      FGen.AddFrame(BasicFrame.FrameType.Special, new byte[] { 0, 192, 3, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max1Ms, false);
       FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0, 2, 0, 0, 0, 0, 1 }, BasicFrame.DelayTime.Max1Ms, false);
-      FGen.AddFrame(BasicFrame.FrameType.Baudrate, new[] { (byte)(AppComponents.BslConfiguration.Baudrate & 0xFF), (byte)((AppComponents.BslConfiguration.Baudrate >> 8) & 0xFF), (byte)((AppComponents.BslConfiguration.Baudrate >> 16) & 0xFF), (byte)((AppComponents.BslConfiguration.Baudrate >> 24) & 0xFF), (byte)0, (byte)0, (byte)1 }, BasicFrame.DelayTime.NoDelay, false);
+      FGen.AddFrame(BasicFrame.FrameType.FastLinSwitch, new[] { (byte)(AppComponents.BslConfiguration.Baudrate & 0xFF), (byte)((AppComponents.BslConfiguration.Baudrate >> 8) & 0xFF), (byte)((AppComponents.BslConfiguration.Baudrate >> 16) & 0xFF), (byte)((AppComponents.BslConfiguration.Baudrate >> 24) & 0xFF), (byte)0, (byte)0, (byte)1 }, BasicFrame.DelayTime.NoDelay, false);
 
       FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[] { 0xcc, 0xcc, 0xcc, 0xcc, 0xcc, 0xcc, 0xcc }, BasicFrame.DelayTime.Max10Ms, true);
 

@@ -1253,7 +1253,7 @@ namespace BSL_Tools.BootstrapLoader
         {
             LogMessage("    erase", string.Format("range 0x{0:X8}-0x{1:X8}", start, end), AppComponents.MessageColorInfo);
             bool success = false;
-            if (bsl.Type == ConnectionMode.NormalLIN)
+            if (bsl.Type == BslNormalLin.FrameType.Normal)
             {
                 success = bsl.EraseRange(start, end);
                 if (success == true)

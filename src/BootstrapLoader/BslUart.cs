@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using XmcCommander;
+using static BSL_Tools.XmcCommander;
 
 namespace BSL_Tools.BootstrapLoader
 {
@@ -36,7 +36,7 @@ namespace BSL_Tools.BootstrapLoader
     /// </summary>
     protected ScheduleType ActiveSchedule = ScheduleType.None;
 
-    public BslUart(XmcCommander.XmcCommander xc)
+    public BslUart(XmcCommander xc)
       : base(xc)
     {
       Type = FrameType.Uart;
@@ -44,8 +44,8 @@ namespace BSL_Tools.BootstrapLoader
 
     /// <summary>
     /// Queues one repeat-control frame plus its response frame. The command delay is Max200Ms when
-    /// NvmSize exceeds 2048 (for example 4096) and Max100Ms otherwise, which gives larger memories
-    /// the longer delay.
+    /// NvmSize exceeds 2048 (for example 4096) and Max100Ms otherwise; both name the same 50-200 ms
+    /// slot of the stick's delay table.
     /// </summary>
     public override bool EraseFull()
     {

@@ -33,7 +33,11 @@ namespace BSL_Tools.FrameGenerator
             /// <summary>
             /// Repeat control commands only
             /// </summary>
-            RepeatControl
+            RepeatControl,
+            /// <summary>
+            /// the stick's own instruction frames (LIN only)
+            /// </summary>
+            Special
         }
 
         /// <summary>
@@ -69,6 +73,10 @@ namespace BSL_Tools.FrameGenerator
             /// Delay 50-200 msec
             /// </summary>
             Max200Ms,
+            /// <summary>
+            /// 100 msec, i.e. the 50-200 msec slot
+            /// </summary>
+            Max100Ms = Max200Ms,
             /// <summary>
             /// Delay up to max. 300 msec
             /// </summary>

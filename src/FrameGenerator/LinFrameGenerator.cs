@@ -5,6 +5,7 @@ namespace BSL_Tools.FrameGenerator
     using System.Collections.ObjectModel;
     using System.Diagnostics;
     using System.Linq;
+    using static BasicFrame;
 
     /// <summary>
     /// Represent a single LIN frame

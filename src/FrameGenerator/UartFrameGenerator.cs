@@ -4,6 +4,7 @@ namespace BSL_Tools.FrameGenerator
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Linq;
+    using static BasicFrame;
 
     /// <summary>
     /// Represent a single UART frame
