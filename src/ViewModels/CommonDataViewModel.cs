@@ -2,7 +2,8 @@
  * Holds the settings shared through AppComponents.CommonDataViewModel, such as expert and debug
  * mode, the connection and execution flags, the output voltage, the NAD byte and the working
  * directory, together with the hex file being worked on. Log output from other classes arrives
- * through AddApplicationMessage, which writes it to the trace listeners and the console.
+ * through AddApplicationMessage, which writes it to the trace listeners, the message list and the
+ * console.
  * AddMessage builds coloured LogEntry controls for a collection and fires the shared
  * MessageCollectionChanged hook. The OnPropertyChanged and SetField helpers give derived classes
  * INotifyPropertyChanged support, and SaveLogFile dumps the shared message list to a text file.
@@ -198,9 +199,9 @@ namespace BSL_Tools.ViewModels
         }
 
         /// <summary>
-        /// Writes to the trace listeners with a 16-column header and to the console as header,
-        /// padded to 15 columns, then ": " and the text, e.g. "USB" then 12 spaces then ": Open";
-        /// nothing is written before the message list exists.
+        /// Writes to the trace listeners and the message list with a 16-column header and to the
+        /// console as header, padded to 15 columns, then ": " and the text, e.g. "USB" then 12
+        /// spaces then ": Open"; nothing is written before the message list exists.
         /// </summary>
         public void AddApplicationMessage(string header, string text, Color col)
         {
@@ -209,6 +210,7 @@ namespace BSL_Tools.ViewModels
 
                 string traceMessage = string.Format("{0,-16}{1}", header, text);
                 System.Diagnostics.Trace.WriteLine(traceMessage);
+                ApplicationMessages.Add(traceMessage);
                 Console.WriteLine(string.Format("{0,-15}: {1}",header,text));
             }
         }

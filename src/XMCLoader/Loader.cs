@@ -12,7 +12,7 @@ namespace XMCLoader
 
   public class Loader
   {
-    const uint AppStartAddress = 0xC001000;
+    const uint AppStartAddress = XmcCommander.FLASH_START;
     private const string PidString = "PID_0A09";
     
     public ushort PID { get; set; }
@@ -70,6 +70,7 @@ namespace XMCLoader
           createNew = _xc.StartBootloader();
           _xc.Close();
           _xc.PID = PID;
+          _xc.EnableLog = EnableLog;
           createNew = true;
         }
       }
@@ -370,7 +371,7 @@ namespace XMCLoader
           Close();
           System.Threading.Thread.Sleep(400);
           BSL_Tools.AppComponents.CommonDataViewModel.SaveLogFile("status.log");
-          return true;
+          return ok;
         }
 
       }
@@ -443,13 +444,13 @@ namespace XMCLoader
       byte[] by = new byte[4];
       _xc.Uint32ToBytes(crc, by, 0);
 
-      _hexFile.SetData(0xC00101C, by);
+      _hexFile.SetData(AppStartAddress + 0x1C, by);
       _xc.Uint32ToBytes(0, by, 0);
-      _hexFile.SetData(0xC001020, by);
+      _hexFile.SetData(AppStartAddress + 0x20, by);
       _xc.Uint32ToBytes(_hexFile.HighestAddress + 1, by, 0);
-      _hexFile.SetData(0xC001024, by);
+      _hexFile.SetData(AppStartAddress + 0x24, by);
       _xc.Uint32ToBytes(0, by, 0);
-      _hexFile.SetData(0xC001028, by);
+      _hexFile.SetData(AppStartAddress + 0x28, by);
 
       Console.WriteLine("The calculated CRC32 value is    0x" + crc.ToString("X8"));
       Console.WriteLine(" ");
