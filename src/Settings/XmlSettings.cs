@@ -12,7 +12,7 @@ namespace BSL_Tools.Settings
 {
     public class XmlSettings
     {
-        internal const string XmlPath = "Settings\\TargetConfiguration.xml"; // use ./Settings for release versions
+        internal const string XmlPath = "Settings/TargetConfiguration.xml"; // use ./Settings for release versions
 
         public List<TargetConfig> Targets;
         public List<Protocol> Protocols;
@@ -116,7 +116,7 @@ namespace BSL_Tools.Settings
 
             readerSettings.ValidationEventHandler += XmlValidationCallBack;
 
-            readerSettings.Schemas.Add("", "Settings\\TargetConfiguration.xsd");
+            readerSettings.Schemas.Add("", "Settings/TargetConfiguration.xsd");
 
             XmlReader checker = XmlReader.Create(path, readerSettings);
 
