@@ -270,7 +270,7 @@ using static AppComponents;
                 }
 
                 UInt32 lowAddr  = _lowestAddress & 0xFFFFF000;
-                UInt32 highAddr = _highestAddress | 0xFFF;
+                UInt32 highAddr = (_type == ContentType.NvmContentWithNacNad && _lowestAddress >= BslConfiguration.NvmStart ? BslConfiguration.NvmStart + BslConfiguration.NvmSize - 1 : _highestAddress) | 0xFFF;
                 _nvm.Allocate(lowAddr, (highAddr - lowAddr + 0x1000 - 1) / 0x1000, 32, 128, PlaceHolder); 
             }
 

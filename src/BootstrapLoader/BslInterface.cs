@@ -1289,7 +1289,7 @@ namespace BSL_Tools.BootstrapLoader
             LastErrorCode = 0;
             uint currentStart = rangeStart;
             uint currentEnd = rangeEnd;
-            uint incompleteEnd = currentStart | 0xFFF;
+            uint incompleteEnd = Math.Min(currentStart | 0xFFF, currentEnd);
             uint completeEnd = currentEnd & 0xFFFFF000;
 
             // Pass 1: Erase incomplete 4kB page

@@ -531,7 +531,7 @@ namespace BSL_Tools.BootstrapLoader {
         // check answer
         this.LinAnswer = data[0];
         if (0x55 == this.LinAnswer) {
-          this.LinAnswer = data[1];
+          this.LinAnswer = data[7];
           if (0x55 == this.LinAnswer)
             ok = true;
         } else

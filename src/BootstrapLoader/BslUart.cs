@@ -31,10 +31,10 @@ namespace BSL_Tools.BootstrapLoader
     protected BSL_Tools.FrameGenerator.UartFrameGenerator UartFGen = new BSL_Tools.FrameGenerator.UartFrameGenerator();
 
     /// <summary>
-    /// While this is None, GetScheduleState defers to the base class instead of querying Xc and
-    /// loading UART answers.
+    /// The schedule GetScheduleState reports on: for a UART schedule it queries Xc and loads the
+    /// UART answers; for the LIN schedule of the fast-LIN switch it defers to the base class.
     /// </summary>
-    protected ScheduleType ActiveSchedule = ScheduleType.None;
+    protected ScheduleType ActiveSchedule = ScheduleType.UART;
 
     public BslUart(XmcCommander xc)
       : base(xc)
@@ -544,7 +544,7 @@ namespace BSL_Tools.BootstrapLoader
       {
         AppComponents.CommonDataViewModel.WaitForNextCommand();
 
-        if (ActiveSchedule == ScheduleType.None)
+        if (ActiveSchedule == ScheduleType.LIN)
         {
           CurrentState = base.GetScheduleState();
         }
