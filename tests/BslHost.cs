@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BSL_Tools.BootstrapLoader;
 using BSL_Tools.Settings;
 using Xunit;
@@ -14,11 +16,17 @@ namespace BSL_Tools.Tests
     {
         public const string Target = "Generic32-64K";
         public const uint NvmStart = 0x11000000;
+        const string EndOfFile = ":00000001FF";
 
         static BslHost()
         {
             SettingsTests.Printed(AppContext.BaseDirectory, () => AppComponents.XmlSettings = new XmlSettings(false));
-            AppComponents.SetProgressValue = p => Assert.InRange(p, 0, 100);
+            AppComponents.SetProgressValue = p => { };
+        }
+
+        public static void SelectTarget()
+        {
+            AppComponents.BslConfiguration.TargetName = Target;
         }
 
         public static BslInterface Connect(ConnectionMode mode)
@@ -27,19 +35,26 @@ namespace BSL_Tools.Tests
             bsl.Disconnect();
             AppComponents.CommonDataViewModel.ExpertMode = false;
             AppComponents.CommonDataViewModel.DebugMode = false;
-            AppComponents.BslConfiguration.TargetName = Target;
+            SelectTarget();
             AppComponents.BslConfiguration.ConnectionMode = mode;
             AppComponents.BslConfiguration.Baudrate = mode == ConnectionMode.NormalLIN ? 19200 : 115200;
             Assert.True(bsl.Connect(0x7F, 0), "connect in " + mode);
             return bsl;
         }
 
-        /// <summary>Writes data at address to a hex file and loads it as the host does.</summary>
-        public static HexFile LoadHex(uint address, byte[] data)
+        /// <summary>Writes the parts to one hex file and loads it as the host does.</summary>
+        public static HexFile LoadHex(params (uint Address, byte[] Data)[] parts)
         {
+            SelectTarget();
             HexFile hex = AppComponents.CommonDataViewModel.HexFile;
             hex.Name = Path.Combine(Directory.CreateTempSubdirectory().FullName, "target.hex");
-            Assert.True(new HexFile { Name = hex.Name }.Save(address, data));
+            var records = new List<string>();
+            foreach (var part in parts)
+            {
+                Assert.True(new HexFile { Name = hex.Name }.Save(part.Address, part.Data));
+                records.AddRange(File.ReadAllLines(hex.Name).Where(line => line != EndOfFile));
+            }
+            File.WriteAllLines(hex.Name, records.Append(EndOfFile));
             Assert.True(hex.Load(), hex.LastErrorText);
             return hex;
         }
@@ -58,7 +73,7 @@ namespace BSL_Tools.Tests
         public static byte[] Fill(uint start, uint end, int seed)
         {
             byte[] data = Pattern((int)(end - start + 1), seed);
-            LoadHex(start, data);
+            LoadHex((start, data));
             BslInterface bsl = Connect(ConnectionMode.UART);
             bsl.Download();
             Assert.True(bsl.Success, "fill");

@@ -60,7 +60,7 @@ namespace BSL_Tools.Tests
             bsl.Erase();
             Assert.True(bsl.Success, "range");
 
-            BslHost.LoadHex(Nvm + 0x1080, new byte[0x100]);
+            BslHost.LoadHex((Nvm + 0x1080, new byte[0x100]));
             AppComponents.BslConfiguration.EraseMode = EraseMode.used;
             BslHost.Connect(mode);
             AppComponents.CommonDataViewModel.ExpertMode = true;
@@ -81,7 +81,7 @@ namespace BSL_Tools.Tests
             BslInterface bsl = BslHost.Connect(ConnectionMode.NormalLIN);
             bsl.Erase();
             byte[] data = BslHost.Pattern(300, 1);
-            BslHost.LoadHex(Nvm + 0x200, data);
+            BslHost.LoadHex((Nvm + 0x200, data));
 
             bsl.Download();
             Assert.True(bsl.Success);
@@ -108,7 +108,7 @@ namespace BSL_Tools.Tests
         public void HexFileOutsideTheNvmIsNotDownloaded()
         {
             BslInterface bsl = BslHost.Connect(ConnectionMode.NormalLIN);
-            BslHost.LoadHex(0x18000000, BslHost.Pattern(128, 7));
+            BslHost.LoadHex((0x18000000, BslHost.Pattern(128, 7)));
             int messages = AppComponents.CommonDataViewModel.ApplicationMessages.Count;
 
             bsl.Download();

@@ -7,13 +7,18 @@ using Xunit;
 
 namespace BSL_Tools.Tests
 {
-    /// <summary>Runs the built XMCLoader the way a user starts it.</summary>
+    /// <summary>Runs a built program (XMCLoader unless named) the way a user starts it.</summary>
     public static class LoaderRunner
     {
         public static int Run(string workDir, out string output, params string[] args)
         {
+            return RunProgram("XMCLoader.dll", workDir, out output, args);
+        }
+
+        public static int RunProgram(string program, string workDir, out string output, params string[] args)
+        {
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "XMCLoader.dll"));
+            psi.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, program));
             foreach (string a in args) psi.ArgumentList.Add(a);
             using (Process p = Process.Start(psi))
             {

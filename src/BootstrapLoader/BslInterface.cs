@@ -350,14 +350,7 @@ namespace BSL_Tools.BootstrapLoader
                 {
                     break;
                 }
-                byte[] frames;
-                byte[] request = { 0x01, 0x17 };
-                _lastCommandSuccess = _xc.GetLinFrames(request, out frames);
-                if (_lastCommandSuccess == true)
-                {
-                    if (frames[0] != 0x55 || frames[7] != 0x55)
-                        _lastCommandSuccess = false;
-                }
+                _lastCommandSuccess = bsl.IsDownloadSuccess();
 
                 firstBlock = false;
                 start += 128;
@@ -788,9 +781,8 @@ namespace BSL_Tools.BootstrapLoader
                         _lastCommandSuccess = bsl.WaitForSchedule(500);
                         if (_lastCommandSuccess == true)
                         {
-                            byte[] frames;
-                            byte[] request = { 0x01, 0x04 };
-                            _lastCommandSuccess = _xc.GetLinFrames(request, out frames);
+                            // the page's answer was checked by WaitForSchedule and stands in data
+                            byte[] frames = data;
 
                             if ((_lastCommandSuccess == true) && (frames != null))
                             {

@@ -19,8 +19,8 @@ namespace BSL_Tools.BootstrapLoader
   public class BslUart : BslNormalLin
   {
     /// <summary>
-    /// Array handed out by Read100Tp as the caller's data; Program100Tp and WriteRam clear it to
-    /// null.
+    /// Array handed out by Read100Tp as the caller's data, into which GetScheduleState copies the
+    /// page once the read has run; Program100Tp and WriteRam clear it to null.
     /// </summary>
     protected byte[] OutData;
 
@@ -331,7 +331,7 @@ namespace BSL_Tools.BootstrapLoader
 
     /// <summary>
     /// Accepts pages 1 to 8 only. data refers to the same array as OutData, so it starts as 128
-    /// bytes of 0xCC and shows any later writes into OutData; Upload100Tp only starts the schedule.
+    /// bytes of 0xCC and holds the page once the schedule has run; Upload100Tp only starts it.
     /// </summary>
     public override bool Read100Tp(byte page, out byte[] data)
     {
@@ -558,6 +558,10 @@ namespace BSL_Tools.BootstrapLoader
           // fails, the result is forced to erroneus even when Xc reported success.
           if (CurrentState != ScheduleState.executing && !LoadUartAnswers())
             CurrentState = ScheduleState.erroneus;
+
+          // A 100TP page read answers the status byte and the page in its response frame.
+          if (OutData != null && CurrentState == ScheduleState.successful)
+            Array.Copy(UartFGen.GetFrameData(1, 1), 1, OutData, 0, OutData.Length);
         }
       }
 
