@@ -215,8 +215,18 @@ namespace BSL_Tools.ViewModels
             }
         }
 
+        /// <summary>
+        /// In debug mode each command to the stick waits until the host sets StartNextCommand (or
+        /// leaves debug mode), and takes the flag back so that the next command waits again;
+        /// outside debug mode it returns at once.
+        /// </summary>
         public void WaitForNextCommand()
         {
+            while (DebugMode && !StartNextCommand)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
+            StartNextCommand = false;
         }
 
 
