@@ -1,5 +1,4 @@
 using System.Threading;
-using System.Threading.Tasks;
 using BSL_Tools.BootstrapLoader;
 using BSL_Tools.Settings;
 using Xunit;
@@ -16,25 +15,27 @@ namespace BSL_Tools.Tests
             host.DebugMode = true;
             host.StartNextCommand = false;
 
-            Task run = Task.Run(() => bsl.Run(true));
+            var run = new Thread(() => bsl.Run(true));
+            run.Start();
             int steps = 0;
             try
             {
-                Assert.False(run.Wait(300), "ran past its first command");
-                while (!run.IsCompleted && steps < 20)
+                Assert.False(run.Join(300), "ran past its first command");
+                while (run.IsAlive && steps < 20)
                 {
                     host.StartNextCommand = true;
                     steps++;
                     SpinWait.SpinUntil(() => !host.StartNextCommand, 2000);
                     Assert.False(host.StartNextCommand, "step " + steps + " was not taken");
-                    run.Wait(200);
+                    run.Join(200);
                 }
             }
             finally
             {
                 host.DebugMode = false;
-                run.Wait(5000);
+                run.Join(5000);
             }
+            Assert.False(run.IsAlive);
             Assert.True(bsl.Success);
             // init, descriptors, data, start, schedule state and answers
             Assert.Equal(6, steps);
