@@ -196,7 +196,7 @@ static uint8_t nvm[NVM_SIZE];
 static uint8_t ram[RAM_SIZE];
 static uint8_t tp[TP_PAGES][TP_SIZE];
 static uint8_t protection_level;
-static uint64_t password;
+static uint8_t password[5];
 
 static uint8_t response[1 + TP_SIZE];
 static int response_length;
@@ -326,9 +326,8 @@ static void header(const uint8_t *d)
         protection_level = d[2];
         respond(BSL_ACK);
         return;
-    case 0x89: /* 39-bit password: bytes 2..5 and a packed byte 6 */
-        password = (uint64_t)(d[2] | d[3] << 8 | d[4] << 16) | (uint64_t)d[5] << 24 |
-                   (uint64_t)(d[6] & 0xF8) << 29 | (uint64_t)(d[6] & 0x06) << 35 | (uint64_t)(d[6] & 0x01) << 38;
+    case 0x89: /* password: bytes 2..5 and a packed byte 6 */
+        memcpy(password, d + 2, sizeof password);
         respond(BSL_ACK);
         return;
     default:
