@@ -12,6 +12,16 @@ namespace BSL_Tools.Tests
 
         static bool Erased(byte[] data) => data.All(b => b == 0xFF);
 
+        /// <summary>Erases with the host's expert settings.</summary>
+        static void ExpertErase(BslInterface bsl, EraseMode eraseMode, uint start = 0, uint end = 0)
+        {
+            AppComponents.CommonDataViewModel.ExpertMode = true;
+            AppComponents.BslConfiguration.EraseMode = eraseMode;
+            AppComponents.BslConfiguration.EraseStart = start;
+            AppComponents.BslConfiguration.EraseEnd = end;
+            bsl.Erase();
+        }
+
         [Theory]
         [InlineData(ConnectionMode.NormalLIN)]
         [InlineData(ConnectionMode.FastLIN)]
@@ -52,19 +62,11 @@ namespace BSL_Tools.Tests
         {
             byte[] before = BslHost.Fill(Nvm, Nvm + 0x1FFF, 5);
             BslInterface bsl = BslHost.Connect(mode);
-            AppComponents.CommonDataViewModel.ExpertMode = true;
-
-            AppComponents.BslConfiguration.EraseMode = EraseMode.range;
-            AppComponents.BslConfiguration.EraseStart = Nvm + 0x880;
-            AppComponents.BslConfiguration.EraseEnd = Nvm + 0x9FF;
-            bsl.Erase();
+            ExpertErase(bsl, EraseMode.range, Nvm + 0x880, Nvm + 0x9FF);
             Assert.True(bsl.Success, "range");
 
             BslHost.LoadHex((Nvm + 0x1080, new byte[0x100]));
-            AppComponents.BslConfiguration.EraseMode = EraseMode.used;
-            BslHost.Connect(mode);
-            AppComponents.CommonDataViewModel.ExpertMode = true;
-            bsl.Erase();
+            ExpertErase(bsl, EraseMode.used);
             Assert.True(bsl.Success, "used");
 
             byte[] after = BslHost.ReadNvm(Nvm, Nvm + 0x1FFF);
@@ -122,12 +124,7 @@ namespace BSL_Tools.Tests
         public void TargetErrorFailsTheOperationWithItsCode(ConnectionMode mode)
         {
             BslInterface bsl = BslHost.Connect(mode);
-            AppComponents.CommonDataViewModel.ExpertMode = true;
-            AppComponents.BslConfiguration.EraseMode = EraseMode.range;
-            AppComponents.BslConfiguration.EraseStart = Nvm + 0x10000;
-            AppComponents.BslConfiguration.EraseEnd = Nvm + 0x100FF;
-
-            bsl.Erase();
+            ExpertErase(bsl, EraseMode.range, Nvm + 0x10000, Nvm + 0x100FF);
             Assert.False(bsl.Success);
             Assert.Equal(0xFC, bsl.LastErrorCode);
         }
