@@ -62,6 +62,7 @@ using static AppComponents;
                 {
                     _type = value;
                     _nvm = null;
+                    _loaded = false;
                 }
 			}
 		}
@@ -312,7 +313,7 @@ using static AppComponents;
             LastErrorText = "";
             try
             {
-                StreamWriter sw = new StreamWriter(Name);
+                using StreamWriter sw = new StreamWriter(Name);
                 if (start > 0xFFFF)
                 {
                     WriteExtAddressRecord(sw, start);
@@ -497,6 +498,7 @@ using static AppComponents;
             catch (Exception e)
             {
                 Trace.WriteLine("ERROR: invalid hex record at address 0x" + addressHighWord.ToString("X8") + "\n" + e.Message);
+                LastErrorText = e.Message;
                 return false;
             }
             return true;
@@ -595,7 +597,7 @@ using static AppComponents;
         {
             try
             {
-                StreamReader sr = new StreamReader(Name);
+                using StreamReader sr = new StreamReader(Name);
                 string s = sr.ReadLine();
                 while (s != null)
                 {

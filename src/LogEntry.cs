@@ -12,8 +12,8 @@ namespace BSL_Tools
       public SolidColorBrush Foreground { get; set; }
     }
 
-    public MyText header { get; set; }
+    public MyText header { get; set; } = new MyText();
 
-    public MyText text { get; set; }
+    public MyText text { get; set; } = new MyText();
   }
 }

@@ -84,7 +84,7 @@ namespace BSL_Tools
         done += (uint)x.Length;
         // new address
         addr += (uint)x.Length;
-        abs += 1;
+        abs = (addr - _address) / _sectorSize;
       }
       return b;
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BSL_Tools.BootstrapLoader;
+using BSL_Tools.FrameGenerator;
 using BSL_Tools.Settings;
 using Xunit;
 
@@ -39,6 +40,29 @@ namespace BSL_Tools.Tests
 
             Assert.True(bsl.Disconnect());
             Assert.False(bsl.IsConnected);
+        }
+
+        [Fact]
+        public void UartConnectsAboveTheDefaultBaudrate()
+        {
+            BslInterface bsl = AppComponents.BslInterface;
+            bsl.Disconnect();
+            BslHost.SelectTarget();
+            AppComponents.BslConfiguration.ConnectionMode = ConnectionMode.UART;
+            AppComponents.BslConfiguration.Baudrate = 230400;
+            Assert.True(bsl.Connect(0x7F, 0));
+        }
+
+        [Fact]
+        public void UartAnswersAreCheckedWhereTheFrameAsks()
+        {
+            var frames = new UartFrameGenerator();
+            frames.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 1, false);
+            frames.LoadtFrameAnswer(0, new byte[] { 0xF7 });
+            Assert.Equal(0x55, frames.CheckSubscribers());
+
+            frames.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 1, true);
+            Assert.Equal(0xCC, frames.CheckSubscribers());
         }
 
         [Theory]

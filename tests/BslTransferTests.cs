@@ -50,6 +50,27 @@ namespace BSL_Tools.Tests
         }
 
         [Fact]
+        public void VerifyWithoutALoadedHexFileFails()
+        {
+            BslInterface bsl = BslHost.Connect(ConnectionMode.UART);
+            HexFile loaded = AppComponents.CommonDataViewModel.HexFile;
+            try
+            {
+                foreach (HexFile none in new[] { null, new HexFile() })
+                {
+                    AppComponents.CommonDataViewModel.HexFile = none;
+                    bsl.Verify();
+                    Assert.False(bsl.Success);
+                    Assert.False(bsl.IsExecuting);
+                }
+            }
+            finally
+            {
+                AppComponents.CommonDataViewModel.HexFile = loaded;
+            }
+        }
+
+        [Fact]
         public void ReadOutHandsBackOrSavesTheNvm()
         {
             byte[] data = BslHost.Fill(Nvm + 0x1000, Nvm + 0x157F, 13);
@@ -59,6 +80,8 @@ namespace BSL_Tools.Tests
             bsl.ReadOut(Nvm + 0x1000, Nvm + 0x157F, out read);
             Assert.True(bsl.Success);
             Assert.Equal(data, read);
+            bsl.ReadOut(Nvm + 0x1000, Nvm + 0x10C7, out read);
+            Assert.Equal(data.Take(0xC8), read);
 
             string name = Path.Combine(Directory.CreateTempSubdirectory().FullName, "readout.hex");
             bsl.ReadOut(name, Nvm + 0x1000, Nvm + 0x157F);
@@ -67,6 +90,9 @@ namespace BSL_Tools.Tests
             Assert.True(saved.Load(), saved.LastErrorText);
             Assert.Equal(Nvm + 0x1000, saved.LowestAddress);
             Assert.Equal(data, saved.GetData(Nvm + 0x1000, 0x580));
+
+            bsl.ReadOut(Path.Combine(Path.GetDirectoryName(name), "missing", "readout.hex"), Nvm + 0x1000, Nvm + 0x107F);
+            Assert.False(bsl.Success);
         }
 
         [Fact]
@@ -87,13 +113,22 @@ namespace BSL_Tools.Tests
         [Theory]
         [InlineData(ConnectionMode.NormalLIN)]
         [InlineData(ConnectionMode.UART)]
-        public void WriteProgramsABlock(ConnectionMode mode)
+        public void WriteProgramsEachBlockOfTheRange(ConnectionMode mode)
         {
-            byte[] block = BslHost.Pattern(128, (int)mode + 20);
+            byte[] blocks = BslHost.Pattern(256, (int)mode + 20);
             BslInterface bsl = BslHost.Connect(mode);
-            bsl.Write(Nvm + 0x3000, Nvm + 0x307F, block);
+            bsl.Write(Nvm + 0x3000, Nvm + 0x30FF, blocks);
             Assert.True(bsl.Success);
-            Assert.Equal(block, BslHost.ReadNvm(Nvm + 0x3000, Nvm + 0x307F));
+            Assert.Equal(blocks, BslHost.ReadNvm(Nvm + 0x3000, Nvm + 0x30FF));
+        }
+
+        [Fact]
+        public void WriteThatFailsReleasesTheInterface()
+        {
+            BslInterface bsl = BslHost.Connect(ConnectionMode.NormalLIN);
+            bsl.Write(Nvm + 0x3040, Nvm + 0x30BF, BslHost.Pattern(128, 1));
+            Assert.False(bsl.Success);
+            Assert.False(bsl.IsExecuting);
         }
 
         [Fact]

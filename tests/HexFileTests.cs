@@ -26,6 +26,20 @@ namespace BSL_Tools.Tests
             Assert.Equal(new byte[] { 0x7F, 0x80, 0x7F, 0x80 }, hex.GetData(BslHost.NvmStart + 0xFFFC, 4));
             Assert.Equal(NvmContent.NvmState.Used, hex.GetPageState(BslHost.NvmStart + 0x100));
             Assert.Equal(NvmContent.NvmState.Unused, hex.GetPageState(BslHost.NvmStart + 0x8000));
+
+            hex.Type = HexFile.ContentType.NvmContent;
+            Assert.False(hex.IsLoaded);
+            Assert.Null(hex.GetData(BslHost.NvmStart + 0x110, 3));
+        }
+
+        [Fact]
+        public void NvmImageReadsAcrossSectorsLargerThanOneChunk()
+        {
+            var nvm = new NvmContent();
+            nvm.Allocate(0x10000000, 2, 256, 128, 0xFF);
+            byte[] data = BslHost.Pattern(0x10000, 5);
+            Assert.True(nvm.Write(0x10000000, data));
+            Assert.Equal(data, nvm.Read(0x10000000, 0x10000));
         }
 
         [Fact]

@@ -98,6 +98,7 @@ namespace BSL_Tools.Tests
             BslConfiguration config = AppComponents.BslConfiguration;
 
             config.ReadConfiguration(first);
+            File.Open(first, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             Assert.Equal(ConnectionMode.UART, config.ConnectionMode);
             Assert.Equal(115200, config.Baudrate);
             Assert.Equal(PnVsFunction.Reset, config.VsFunction);

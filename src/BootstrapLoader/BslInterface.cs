@@ -326,10 +326,10 @@ namespace BSL_Tools.BootstrapLoader
                 AppComponents.SetProgressValue((int)(100 * (start - AppComponents.CommonDataViewModel.HexFile.LowestAddress) / bytesToWrite));
                 if (AppComponents.BslConfiguration.IsInNvm(start, end))
                 {
-                    if (bsl.ProgramNvm(start, data, firstBlock == false, true) == false)
+                    if (bsl.ProgramNvm(start, data.Skip((int)(bytesToWrite - (end - start))).Take(128).ToArray(), firstBlock == false, true) == false)
                     {
                         LogMessage("Download", "NVM programming error at 0x" + start.ToString("X"), AppComponents.MessageColorError);
-                        return;
+                        break;
                     }
                 }
                 else
@@ -341,7 +341,7 @@ namespace BSL_Tools.BootstrapLoader
                     else
                     {
                         LogMessage("Download", "RAM write error at 0x" + start.ToString("X"), AppComponents.MessageColorError);
-                        return;
+                        break;
                     }
                 }
                 // wait for schedule completion
@@ -368,7 +368,7 @@ namespace BSL_Tools.BootstrapLoader
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
             LogMessage("BSL download", "hex file", AppComponents.MessageColorInfo);
-            if (AppComponents.CommonDataViewModel.HexFile == null)
+            if (AppComponents.CommonDataViewModel.HexFile == null || AppComponents.CommonDataViewModel.HexFile.IsLoaded == false)
             {
                 LogMessage("BSL download", "no hex file loaded", AppComponents.MessageColorError);
                 return;
@@ -499,6 +499,12 @@ namespace BSL_Tools.BootstrapLoader
                     LogMessage("Verify", "not available in LIN mode!", AppComponents.MessageColorError);
                     return;
                 }
+            }
+
+            if (AppComponents.CommonDataViewModel.HexFile == null || AppComponents.CommonDataViewModel.HexFile.IsLoaded == false)
+            {
+                LogMessage("BSL verify", "no hex file loaded", AppComponents.MessageColorError);
+                return;
             }
 
             // wait for exclusive access until timeout
@@ -750,6 +756,7 @@ namespace BSL_Tools.BootstrapLoader
             }
             else
             {
+                _lastCommandSuccess = false;
                 LogMessage("BSL read out", "ERROR: " + hf.LastErrorText, AppComponents.MessageColorError);
             }
             Trace.WriteLine("Read out duration: " + DateTime.Now.Subtract(startTime).TotalSeconds.ToString("N3") + "s");
@@ -976,7 +983,7 @@ namespace BSL_Tools.BootstrapLoader
 
             while (nextStart < end)
             {
-                AppComponents.SetProgressValue((int)(100 * (nextStart - AppComponents.CommonDataViewModel.HexFile.LowestAddress) / bytesToWrite));
+                AppComponents.SetProgressValue((int)(100 * (nextStart - (AppComponents.CommonDataViewModel.HexFile.LowestAddress & 0xFFFFFF80)) / bytesToWrite));
                 bool inNvm = (nextStart >= (AppComponents.BslConfiguration.NvmStart))
                     && ((nextStart + 128) <= (AppComponents.BslConfiguration.NvmStart + AppComponents.BslConfiguration.NvmSize));
                 byte[] data = AppComponents.CommonDataViewModel.HexFile.GetData(nextStart, 128);
@@ -1192,7 +1199,7 @@ namespace BSL_Tools.BootstrapLoader
                             if ((4096 - (AppComponents.BslConfiguration.EraseStart & 0xFFF)) >= 2048)
                             {
                                 // Pass 1: Erase incomplete 4kB page
-                                uint rangeIncompleteEnd = (AppComponents.BslConfiguration.EraseStart & 0xFFFFF000) + 4096 - 1;
+                                uint rangeIncompleteEnd = Math.Min((AppComponents.BslConfiguration.EraseStart & 0xFFFFF000) + 4096 - 1, AppComponents.BslConfiguration.EraseEnd);
                                 LogMessage("BSL erase", string.Format("range 0x{0:X8}-0x{1:X8}", AppComponents.BslConfiguration.EraseStart, rangeIncompleteEnd),
                                     AppComponents.MessageColorInfo);
                                 success = bsl.EraseRange(AppComponents.BslConfiguration.EraseStart, rangeIncompleteEnd);

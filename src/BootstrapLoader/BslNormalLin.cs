@@ -532,8 +532,7 @@ namespace BSL_Tools.BootstrapLoader {
         this.LinAnswer = data[0];
         if (0x55 == this.LinAnswer) {
           this.LinAnswer = data[7];
-          if (0x55 == this.LinAnswer)
-            ok = true;
+          ok = 0x55 == this.LinAnswer;
         } else
           ok = false;
       }

@@ -241,16 +241,16 @@ namespace BSL_Tools.BootstrapLoader
         if (!WaitForSchedule(1000))
           return false;
 
-        // Only whole 128-byte pages are copied, so index advances by 128 per response frame, and
-        // LinAnswer keeps the status byte of the last page checked.
-        for (int i = 0; i < packetLength / 128; i++)
+        // Each started 128-byte page is copied up to length, and LinAnswer keeps the status byte
+        // of the last page checked.
+        for (int i = 0; i < (packetLength + 127) / 128; i++)
         {
           byte[] buf = UartFGen.GetFrameData(1 + 2 * i, 1);
           LinAnswer = buf[0];
           if (buf[0] != 0x55)
             return false;
 
-          for (int j = 0; j < 0x80; j++)
+          for (int j = 0; j < 0x80 && index < length; j++)
             data[index++] = buf[1 + j];
         }
 
@@ -316,6 +316,9 @@ namespace BSL_Tools.BootstrapLoader
         return false;
 
       if (!EraseRange(AppComponents.BslConfiguration.NvmStart + AppComponents.BslConfiguration.NvmSize - 128u, AppComponents.BslConfiguration.NvmStart + AppComponents.BslConfiguration.NvmSize - 1))
+        return false;
+
+      if (!WaitForSchedule(500))
         return false;
 
       buf[124] = nac;
@@ -941,8 +944,8 @@ namespace BSL_Tools.BootstrapLoader
       buf[0] = 0x01;
       UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, false);
 
-      buf = new byte[] { 0x02, (byte)longLength, (longLength < 0xfe ? (byte)0 : data[0xfe]), (longLength < 0xff ? (byte)0 : data[0xff]), 0x00, 0x00, 0x00 };
-      UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.RepeatControl, new byte[] { 0x02, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 }, FrameGenerator.BasicFrame.DelayTime.Max30Ms, false);
+      buf = new byte[] { 0x02, (byte)longLength, (longLength < 1 ? (byte)0 : data[0xfe]), (longLength < 2 ? (byte)0 : data[0xff]), 0x00, 0x00, 0x00 };
+      UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.RepeatControl, buf, FrameGenerator.BasicFrame.DelayTime.Max30Ms, false);
       UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Subscriber, new byte[] { 0xcc }, FrameGenerator.BasicFrame.DelayTime.Max10Ms, false);
 
 
@@ -996,7 +999,8 @@ namespace BSL_Tools.BootstrapLoader
 
     /// <summary>
     /// Requests the page with 0x10 + page in byte 5 (page 1 gives 0x11) and adds a 129-byte
-    /// subscriber for the reply; only the request frame's data is sent.
+    /// subscriber for the reply, whose status byte WaitForSchedule checks; only the request
+    /// frame's data is sent.
     /// </summary>
     protected bool Upload100Tp(byte page)
     {
@@ -1005,7 +1009,7 @@ namespace BSL_Tools.BootstrapLoader
       buf = new byte[] { 0x00, 0x0a, 0x00, 0x00, 0x00, (byte)(0x10 + page), 0xf0 };
 
       UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, 129, false);
-      UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Subscriber, new byte[129], FrameGenerator.BasicFrame.DelayTime.Max10Ms, false);
+      UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Subscriber, new byte[129], FrameGenerator.BasicFrame.DelayTime.Max10Ms, true);
 
       if (!Xc.InitUartSchedule(UartFGen.FrameCount))
         return false;
@@ -1027,15 +1031,15 @@ namespace BSL_Tools.BootstrapLoader
     }
 
     /// <summary>
-    /// Multiplies timeout by max(1, FrameCount / 6) × 115200 / Baudrate, with the factor truncated
-    /// to a whole number first. Example: 16 frames at 57600 baud give 2.67 × 2 = 5.33, truncated to
-    /// 5, so 100 ms becomes 500 ms. At 115200 baud with up to 6 frames the timeout is unchanged.
+    /// Multiplies timeout by max(1, FrameCount / 6) × 115200 / Baudrate. Example: 16 frames at
+    /// 57600 baud give 2.67 × 2 = 5.33, so 100 ms becomes 533 ms. At 115200 baud with up to 6
+    /// frames the timeout is unchanged.
     /// </summary>
     protected override uint RecalcTimeout(uint timeout)
     {
       double t = Math.Max(1, UartFGen.FrameCount / 6.0);
       t *= 115200.0 / AppComponents.BslConfiguration.Baudrate;
-      timeout = (uint)(timeout * (uint)t);
+      timeout = (uint)(timeout * t);
       return timeout;
     }
 

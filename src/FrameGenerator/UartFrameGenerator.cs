@@ -276,14 +276,14 @@ namespace BSL_Tools.FrameGenerator
         }
 
         /// <summary> 
-        /// Check for next non-ACK response in frame list
+        /// Check for next non-ACK response in frame list, among the responses added with check
         /// </summary>
         /// <returns>0x55: all successful, else result of first response not equal to ACK</returns>
         public override byte CheckSubscribers()
         {
             foreach (UartFrame frame in UartFrames)
             {
-                if (frame.FType == FrameType.Subscriber)
+                if (frame.FType == FrameType.Subscriber && frame.CheckAck)
                 {
                     if (frame.Data == null)
                     {

@@ -279,7 +279,7 @@ namespace BSL_Tools.Settings
             xmlSettings.IgnoreWhitespace = true;
             xmlSettings.IgnoreComments = true;
 
-            XmlReader xmlReader = XmlReader.Create(fileName, xmlSettings);
+            using XmlReader xmlReader = XmlReader.Create(fileName, xmlSettings);
             
             SetDefaultConfiguration();
 

@@ -98,6 +98,11 @@ namespace BSL_Tools.Settings
         void DisplayValidationErrors(string xmlPath)
         {
             string message = string.Format("XML validation failed ({0}):\r\n\r\n-{1}", xmlPath, string.Join("\r\n-", ValidationMessages));
+            if (!GuiMode)
+            {
+                Console.WriteLine(message);
+                return;
+            }
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 MessageBox.Show(Application.Current.MainWindow, message, "BSL-Tool", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -118,7 +123,7 @@ namespace BSL_Tools.Settings
 
             readerSettings.Schemas.Add("", "Settings/TargetConfiguration.xsd");
 
-            XmlReader checker = XmlReader.Create(path, readerSettings);
+            using XmlReader checker = XmlReader.Create(path, readerSettings);
 
             do { } while (checker.Read());
         }

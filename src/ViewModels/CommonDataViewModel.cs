@@ -103,15 +103,14 @@ namespace BSL_Tools.ViewModels
         /// </summary>
         public void SaveLogFile(string filename)
         {
-            StreamWriter sw;
-            sw = new StreamWriter(filename);
+            using StreamWriter sw = new StreamWriter(filename);
             sw.WriteLine("================================================================================");
             sw.WriteLine("Log file created on " + DateTime.Now.ToShortDateString() + " / " + DateTime.Now.ToShortTimeString());
             sw.WriteLine("================================================================================");
 
-            foreach (string s in AppComponents.CommonDataViewModel.ApplicationMessages)
+            foreach (Object s in AppComponents.CommonDataViewModel.ApplicationMessages)
             {
-                sw.WriteLine(s);
+                sw.WriteLine(s is LogEntry l ? string.Format("{0,-16}{1}", l.header.Content, l.text.Content) : s);
             }
             sw.Close();
 
