@@ -169,6 +169,7 @@ namespace BSL_Tools
         {
             if (_connected) return true;
 
+            _mtx.Dispose();
             _mtx = new Mutex(false, "XmcCommander");
             if (!ReserveMutex(100))
             {
@@ -609,7 +610,7 @@ namespace BSL_Tools
                     if (isEmptyPage is false)
                     {
                         // Send first page program command
-                        if (!ProgramBlock1(start)) break;
+                        if (!ProgramBlock1(start + (uint)i)) break;
 
                         // Send 4 packets with 62 byte
                         if (!ProgramBlock2(binary, i)) break;
@@ -1236,11 +1237,12 @@ namespace BSL_Tools
         } // AddUartFrames()
 
         /// <summary>
-        /// Release the mutex that blocks simultaneous transfers.
+        /// Wait until no transfer holds the mutex that blocks simultaneous transfers;
+        /// InitUartSchedule has released it already.
         /// </summary>
         public void FinishUartSchedule()
         {
-            _mtx.ReleaseMutex();
+            if (ReserveMutex(100)) _mtx.ReleaseMutex();
         } // FinishUartSchedule()
 
         /// <summary>

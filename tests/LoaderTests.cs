@@ -87,7 +87,7 @@ namespace BSL_Tools.Tests
             Assert.DoesNotContain("ERROR", output);
             Assert.EndsWith("SUCCESS!", output.TrimEnd());
             string log = File.ReadAllText(Path.Combine(_dir, "status.log"));
-            Assert.Contains("Erase sector", log);
+            Assert.Contains("Erase sector    Write -  01 01 0C 00 40 00 00 00 40 00", log);
             Assert.Contains("Program data 5", log);
         }
 

@@ -497,7 +497,7 @@ namespace XMCLoader
 
     private bool Erase(uint start, uint length)
     {
-      if (!_xc.Erase(start, 0x1000))
+      if (!_xc.Erase(start, length))
       {
         Console.WriteLine("\nERROR: erasing error at 0x" + start.ToString("X8"));
         return false;
@@ -581,7 +581,7 @@ namespace XMCLoader
       Console.WriteLine("PEK device found, start bootloader...");
       try
       {
-        SerialPort _serialPort = new SerialPort(_portText,
+        using SerialPort _serialPort = new SerialPort(_portText,
             115200,
             Parity.None,
             8,

@@ -30,7 +30,7 @@ namespace XMCLoader
             {
                 String [] argv = arg.Split('=');
 
-                switch (argv[0].ToUpper())
+                switch (argv[0].ToUpperInvariant())
                 {
                     case "-FW":
                         if ((argv.Length != 2) || !File.Exists(argv[1]))
@@ -57,8 +57,14 @@ namespace XMCLoader
 
                     case "-VID":
                     case "-PID":
+                        if (argv.Length != 2)
+                        {
+                            Console.WriteLine("ERROR: USB VID or PID is wrong!");
+                            PrintHelp();
+                            return 12;
+                        }
                         uint para = Utils.ConvertHex(argv[1]);
-                        if (argv[0].ToUpper() == "-VID")
+                        if (argv[0].ToUpperInvariant() == "-VID")
                         {
                             vid = para;
                             break;
