@@ -29,7 +29,8 @@ namespace BSL_Tools.Tests
             AppComponents.BslConfiguration.TargetName = Target;
         }
 
-        public static BslInterface Connect(ConnectionMode mode)
+        /// <summary>Connects in mode at baudrate, by default the host's rate for the mode.</summary>
+        public static BslInterface Connect(ConnectionMode mode, int? baudrate = null)
         {
             BslInterface bsl = AppComponents.BslInterface;
             bsl.Disconnect();
@@ -37,7 +38,7 @@ namespace BSL_Tools.Tests
             AppComponents.CommonDataViewModel.DebugMode = false;
             SelectTarget();
             AppComponents.BslConfiguration.ConnectionMode = mode;
-            AppComponents.BslConfiguration.Baudrate = mode == ConnectionMode.NormalLIN ? 19200 : 115200;
+            AppComponents.BslConfiguration.Baudrate = baudrate ?? (mode == ConnectionMode.NormalLIN ? 19200 : 115200);
             Assert.True(bsl.Connect(0x7F, 0), "connect in " + mode);
             return bsl;
         }

@@ -45,12 +45,7 @@ namespace BSL_Tools.Tests
         [Fact]
         public void UartConnectsAboveTheDefaultBaudrate()
         {
-            BslInterface bsl = AppComponents.BslInterface;
-            bsl.Disconnect();
-            BslHost.SelectTarget();
-            AppComponents.BslConfiguration.ConnectionMode = ConnectionMode.UART;
-            AppComponents.BslConfiguration.Baudrate = 230400;
-            Assert.True(bsl.Connect(0x7F, 0));
+            Assert.True(BslHost.Connect(ConnectionMode.UART, 230400).IsConnected);
         }
 
         [Fact]
