@@ -33,12 +33,12 @@ namespace BSL_Tools {
     /// <summary>
     /// delegate of event
     /// </summary>
-    public delegate void HexFileLodadDelegate();
+    public delegate void HexFileLoadedDelegate();
 
     /// <summary>
     /// event if hex file was loaded
     /// </summary>
-    public static HexFileLodadDelegate HexFileLoaded;
+    public static HexFileLoadedDelegate HexFileLoaded;
 
     /// <summary>
     /// actions for experts configuration

@@ -445,13 +445,13 @@ using static AppComponents;
             {
                 foreach (string s in _hexLines)
                 {
-                    UInt32 chksum            = CharToU8 (s, 7);
+                    UInt32 recordType        = CharToU8 (s, 7);
                     UInt32 addressLowWord    = CharToU16(s, 3);
                     UInt32 numDataBytes      = CharToU8(s, 1);
                     UInt32 startSegmentAddr  = addressHighWord;
                     UInt32 endSegmentAddr    = addressHighWord;
 
-                    switch (chksum)
+                    switch (recordType)
                     {
                         case 0: // data      
                             byte[] data = new byte[numDataBytes];
@@ -531,13 +531,13 @@ using static AppComponents;
             {
                 foreach (string s in _hexLines)
                 {
-                    UInt32 chksum = CharToU8(s, 7);
+                    UInt32 recordType = CharToU8(s, 7);
                     UInt32 addressLowWord = CharToU16(s, 3);
                     UInt32 numDataBytes = CharToU8(s, 1);
                     UInt32 startSegmentAddr = addressHighWord;
                     UInt32 endSegmentAddr = addressHighWord;
 
-                    switch (chksum)
+                    switch (recordType)
                     {
                         case 0: // data      
                             startSegmentAddr += addressLowWord;

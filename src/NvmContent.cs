@@ -45,17 +45,17 @@ namespace BSL_Tools
       if (_state == NvmState.Unused || (addr < _address) || ((addr + data.Length) > (_address + _size)))
         return false;
       uint rel = addr - _address;
-      uint abs = rel / _sectorSize;
+      uint sector = rel / _sectorSize;
       uint start = 0;
       rel = 0;
       while (start < data.Length)
       {
-        uint n = _sectors[abs].Write(addr, data, rel);
+        uint n = _sectors[sector].Write(addr, data, rel);
         if (n == 0) return false;
         start += n;
         addr += n;
         rel += n;
-        abs += 1;
+        sector += 1;
       }
       return true;
     }
@@ -67,8 +67,8 @@ namespace BSL_Tools
 
       // relative to the page start address
       uint rel = addr - _address;
-      // caculated the page start address
-      uint abs = rel / _sectorSize;
+      // index of the sector
+      uint sector = rel / _sectorSize;
       // limit the length to the memory size
       if (length > (_size - rel))
         length = _size - rel;
@@ -78,13 +78,13 @@ namespace BSL_Tools
       while (done < length)
       {
         uint tr = Math.Min(0x4000, length - done);
-        var x = _sectors[abs].Read(addr, tr);
+        var x = _sectors[sector].Read(addr, tr);
         if (x == null) break;
         x.CopyTo(b, (int)done);
         done += (uint)x.Length;
         // new address
         addr += (uint)x.Length;
-        abs = (addr - _address) / _sectorSize;
+        sector = (addr - _address) / _sectorSize;
       }
       return b;
     }
@@ -96,12 +96,12 @@ namespace BSL_Tools
 
       // relative to the page start address
       uint rel = addr - _address;
-      // caculated the page start address
-      uint abs = rel / _sectorSize;
-      if (abs >= _sectors.Length)
+      // index of the sector
+      uint sector = rel / _sectorSize;
+      if (sector >= _sectors.Length)
         return NvmState.Unused;
 
-      return _sectors[abs].State;
+      return _sectors[sector].State;
     }
 
     public NvmState PageState(uint addr)
@@ -111,9 +111,9 @@ namespace BSL_Tools
 
       // relative to the page start address
       uint rel = addr - _address;
-      // caculated the page start address
-      uint abs = rel / _sectorSize;
-      return _sectors[abs].PageState(addr);
+      // index of the sector
+      uint sector = rel / _sectorSize;
+      return _sectors[sector].PageState(addr);
     }
   }
 }

@@ -42,17 +42,17 @@ namespace BSL_Tools
         return false;
 
       uint rel = addr - _address;
-      uint abs = rel / _pageSize;
+      uint page = rel / _pageSize;
       uint start = 0;
       while (start < data.Length)
       {
-        if (_pages[abs].State == NvmContent.NvmState.Unused)
-          _pages[abs].Allocate(_address + (_pageSize * abs), _pageSize, _erasedValue);
-        uint n = _pages[abs].Write(addr, data, start);
+        if (_pages[page].State == NvmContent.NvmState.Unused)
+          _pages[page].Allocate(_address + (_pageSize * page), _pageSize, _erasedValue);
+        uint n = _pages[page].Write(addr, data, start);
         if (n == 0) break;
         start += n;
         addr += (uint)n;
-        abs += 1;
+        page += 1;
       }
       return true;
     }
@@ -63,20 +63,20 @@ namespace BSL_Tools
         return 0;
 
       uint rel = addr - _address;
-      uint abs = rel / _pageSize;
+      uint page = rel / _pageSize;
       uint len = 0;
 
       while (len < (data.Length - pos))
       {
-        if (_pages[abs].State == NvmContent.NvmState.Unused)
-          _pages[abs].Allocate(_address + (_pageSize * abs), _pageSize, _erasedValue);
+        if (_pages[page].State == NvmContent.NvmState.Unused)
+          _pages[page].Allocate(_address + (_pageSize * page), _pageSize, _erasedValue);
 
-        uint n = _pages[abs].Write(addr, data, pos + len);
+        uint n = _pages[page].Write(addr, data, pos + len);
         if (n == 0) break;
         len += n;
         addr += (uint)n;
-        abs += 1;
-        if (abs >= _pages.Length) break;
+        page += 1;
+        if (page >= _pages.Length) break;
       }
       _nvmState = NvmContent.NvmState.Used;
       return len;
@@ -91,23 +91,23 @@ namespace BSL_Tools
         length = _address + _size - addr;
       // relative to the page start address
       uint rel = addr - _address;
-      // caculated the page start address
-      uint abs = rel / _pageSize;
+      // index of the page
+      uint page = rel / _pageSize;
 
       uint len = 0;
       byte[] b = new byte[length];
       while (len < length)
       {
-        if ((_pages[abs].State == NvmContent.NvmState.Unused))
-          _pages[abs].Allocate(_address + (_pageSize * abs), _pageSize, _erasedValue);
+        if ((_pages[page].State == NvmContent.NvmState.Unused))
+          _pages[page].Allocate(_address + (_pageSize * page), _pageSize, _erasedValue);
 
-        var x = _pages[abs].Read(addr, length - len);
+        var x = _pages[page].Read(addr, length - len);
         if (x == null) break;
         x.CopyTo(b, (int)len);
         len += (uint)x.Length;
         // new address
         addr += (uint)x.Length;
-        abs += 1;
+        page += 1;
       }
       return b;
     }
@@ -119,12 +119,12 @@ namespace BSL_Tools
 
       // relative to the page start address
       uint rel = addr - _address;
-      // caculated the page start address
-      uint abs = rel / _pageSize;
-      if (abs >= _pageCount)
+      // index of the page
+      uint page = rel / _pageSize;
+      if (page >= _pageCount)
         return NvmContent.NvmState.Unused;
 
-      return _pages[abs].State;
+      return _pages[page].State;
     }
 
     public void Clear()

@@ -18,7 +18,7 @@ namespace BSL_Tools
         #region UART constants
 
         /// <summary>
-        /// Possible state states of a schedule.
+        /// Possible states of a schedule.
         /// </summary>
         public enum ScheduleState
         {
@@ -819,7 +819,7 @@ namespace BSL_Tools
         public ScheduleState GetScheduleState(ScheduleType type)
         {
             // Prepare for error case.
-            ScheduleState states = ScheduleState.erroneus;
+            ScheduleState state = ScheduleState.erroneus;
 
             // Do not send while another transfer is still executing.
             if (!ReserveMutex(100))
@@ -846,24 +846,24 @@ namespace BSL_Tools
                             switch (buf[2])
                             {
                                 case 0:
-                                    states = ScheduleState.not_started;
+                                    state = ScheduleState.not_started;
                                     break;
                                 case 1:
-                                    states = ScheduleState.executing;
+                                    state = ScheduleState.executing;
                                     break;
                                 case 2:
-                                    states = ScheduleState.successful;
+                                    state = ScheduleState.successful;
                                     break;
                                 case 247:
-                                    states = ScheduleState.timeout;
+                                    state = ScheduleState.timeout;
                                     break;
                                 default:
                                     Trace.WriteLine("Unknown scheduler state 0x" + buf[2].ToString("X2"));
-                                    states = ScheduleState.executing;
+                                    state = ScheduleState.executing;
                                     break;
                             }
                         }
-                        else states = ScheduleState.executing;                      
+                        else state = ScheduleState.executing;                      
                     }
                     else _lastError = 2;
                 }
@@ -875,7 +875,7 @@ namespace BSL_Tools
                 SetFatalError();
             }
             _mtx.ReleaseMutex();
-            return states;
+            return state;
         } // GetScheduleStates()
 
         /// <summary>

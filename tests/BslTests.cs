@@ -53,7 +53,7 @@ namespace BSL_Tools.Tests
         {
             var frames = new UartFrameGenerator();
             frames.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 1, false);
-            frames.LoadtFrameAnswer(0, new byte[] { 0xF7 });
+            frames.LoadFrameAnswer(0, new byte[] { 0xF7 });
             Assert.Equal(0x55, frames.CheckSubscribers());
 
             frames.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 1, true);

@@ -1096,9 +1096,9 @@ namespace BSL_Tools.BootstrapLoader
                 LogMessage("Download", "programming at 0x" + nextStart.ToString("X"), AppComponents.MessageColorInfo);
                 if (inNvm == true)
                 {
-                    bool fullPa = (!firstBlock) && (nextStart != nextAllowedStart);
-                    bool fullErase = firstBlock || (nextStart != nextAllowedStart);
-                    bool progSucc = bsl.ProgramNvm(nextStart, data, fullPa, fullErase);
+                    bool eot = (!firstBlock) && (nextStart != nextAllowedStart);
+                    bool setAddress = firstBlock || (nextStart != nextAllowedStart);
+                    bool progSucc = bsl.ProgramNvm(nextStart, data, eot, setAddress);
                     if (progSucc == false)
                     {
                         LogMessage("Download", "NVM programming error at 0x" + nextStart.ToString("X"), AppComponents.MessageColorError);

@@ -67,7 +67,7 @@ namespace BSL_Tools.BootstrapLoader {
     }
 
     /// <summary>
-    /// egin erase full nvm
+    /// begin erase full nvm
     /// </summary>
     /// <returns></returns>
     public virtual bool EraseFull() {
@@ -217,7 +217,7 @@ namespace BSL_Tools.BootstrapLoader {
     }
 
     /// <summary>
-    /// ead out of memory tx and send out
+    /// read out of memory tx and send out
     /// </summary>
     /// <param name="start">start address</param>
     /// <param name="length">length in byte</param>
@@ -266,7 +266,7 @@ namespace BSL_Tools.BootstrapLoader {
     }
 
     /// <summary>
-    /// program the Nack and Nad
+    /// program the Nac and Nad
     /// </summary>
     /// <param name="nac">new node address</param>
     /// <param name="nad">new second address</param>
@@ -468,7 +468,7 @@ namespace BSL_Tools.BootstrapLoader {
     }
 
     /// <summary>
-    /// DOwnload data into nvm or ram
+    /// Download data into nvm or ram
     /// </summary>
     /// <param name="start"></param>
     /// <param name="data"></param>
@@ -542,9 +542,9 @@ namespace BSL_Tools.BootstrapLoader {
     /// <summary>
     /// send end of transmission
     /// </summary>
-    /// <param name="kength"></param>
+    /// <param name="length"></param>
     /// <returns>sucess</returns>
-    public virtual bool SendEOT(uint kength) {
+    public virtual bool SendEOT(uint length) {
       return true;
     }
 

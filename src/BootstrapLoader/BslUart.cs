@@ -579,19 +579,19 @@ namespace BSL_Tools.BootstrapLoader
     /// </summary>
     private bool LoadUartAnswers()
     {
-      byte[] subsribers = UartFGen.GetSubscribers();
+      byte[] subscribers = UartFGen.GetSubscribers();
 
-      for (int frameId = 0; frameId < subsribers.Length; )
+      for (int frameId = 0; frameId < subscribers.Length; )
       {
         int len = 0;
         int packetCount = 0;
         // packetCount stays 0 only when the group's first frame alone reaches 60 bytes, which
         // selects the long-frame branch below.
-        while (len + UartFGen.GetFrameLength(subsribers[frameId + packetCount]) < 60)
+        while (len + UartFGen.GetFrameLength(subscribers[frameId + packetCount]) < 60)
         {
-          len += UartFGen.GetFrameLength(subsribers[frameId + packetCount]);
+          len += UartFGen.GetFrameLength(subscribers[frameId + packetCount]);
           packetCount++;
-          if (frameId + packetCount >= subsribers.Length)
+          if (frameId + packetCount >= subscribers.Length)
             break;
         }
 
@@ -600,24 +600,24 @@ namespace BSL_Tools.BootstrapLoader
         if (packetCount == 0)
         {
 
-          len = UartFGen.GetFrameLength(subsribers[frameId]);
+          len = UartFGen.GetFrameLength(subscribers[frameId]);
           packetCount = 1;
 
           AppComponents.CommonDataViewModel.WaitForNextCommand();
 
-          if (!Xc.GetUartLongFrame(subsribers[frameId], len, out outData))
+          if (!Xc.GetUartLongFrame(subscribers[frameId], len, out outData))
           {
             // A failed long read sets LinAnswer to 0xCC before reporting failure.
             LinAnswer = 0xcc;
             return false;
           }
-          UartFGen.LoadtFrameAnswer(subsribers[frameId], outData);
+          UartFGen.LoadFrameAnswer(subscribers[frameId], outData);
         }
         else
         {
           byte[] ids = new byte[packetCount];
           for (int i = 0; i < packetCount; i++)
-            ids[i] = subsribers[frameId + i];
+            ids[i] = subscribers[frameId + i];
 
           AppComponents.CommonDataViewModel.WaitForNextCommand();
 
@@ -629,7 +629,7 @@ namespace BSL_Tools.BootstrapLoader
           if (outData == null || outData.Length < len)
             return false;
 
-          UartFGen.LoadGetFrameAnswer(subsribers[frameId], outData);
+          UartFGen.LoadGetFrameAnswer(subscribers[frameId], outData);
         }
         frameId += packetCount;
       }

@@ -14,7 +14,7 @@ namespace BSL_Tools.BootstrapLoader
         bool Run(bool ram);
         bool ProtectionSet(byte pw);
         bool EnterBootLoader();
-        bool SendEOT(uint kength);
+        bool SendEOT(uint length);
         XmcCommander.ScheduleState GetScheduleState();
         bool WaitForSchedule(uint timeout);
     }

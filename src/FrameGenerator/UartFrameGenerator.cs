@@ -62,16 +62,16 @@ namespace BSL_Tools.FrameGenerator
         /// <param name="dir">publisher only</param>
         /// <param name="data">command bytes</param>
         /// <param name="delay">frame delay</param>
-        /// <param name="responeLength">expected response length from target</param>
+        /// <param name="responseLength">expected response length from target</param>
         /// <param name="check">Check result if successful</param>
         /// <returns>number of frames defined so far</returns>
-        public int AddFrame(FrameType dir, byte[] data, DelayTime delay, byte responeLength, bool check = false)
+        public int AddFrame(FrameType dir, byte[] data, DelayTime delay, byte responseLength, bool check = false)
         {
             UartFrame uartFrame = new UartFrame(dir)
                                       {
                                           Data               = data,
                                           Delay              = delay,
-                                          ResponseLength     = responeLength,
+                                          ResponseLength     = responseLength,
                                           CheckAck           = check
                                       };
             UartFrames.Add(uartFrame);
@@ -201,7 +201,7 @@ namespace BSL_Tools.FrameGenerator
         /// <returns> list with all subscriber indexes from frame descriptor list</returns>
         public byte[] GetSubscribers()
         {
-            int count = UartFrames.Count(linFrame => linFrame.FType == FrameType.Subscriber);
+            int count = UartFrames.Count(uartFrame => uartFrame.FType == FrameType.Subscriber);
             byte[] subscribers = new byte[count];
             int index = 0;
             for (byte i = 0; i < UartFrames.Count; i++)
@@ -270,7 +270,7 @@ namespace BSL_Tools.FrameGenerator
         /// </summary>
         /// <param name="startIndex">pointer to response frame</param>
         /// <param name="answer">response bytes</param>
-        public void LoadtFrameAnswer(int startIndex, byte[] answer)
+        public void LoadFrameAnswer(int startIndex, byte[] answer)
         {
             UartFrames[startIndex].Data = (byte[])answer.Clone();
         }

@@ -18,7 +18,7 @@ namespace BSL_Tools.Settings
 
         public TargetConfig(XElement targetConfig)
         {
-            uint protocol;
+            uint value;
 
             ID = targetConfig.Attribute("ID").Value;
             Name = targetConfig.Attribute("NAME").Value;
@@ -27,10 +27,10 @@ namespace BSL_Tools.Settings
             Is8Bit = targetConfig.Attribute("MC8BIT").Value == "1";
             IsFast = targetConfig.Attribute("FAST").Value == "1";
 
-            if (!UInt32.TryParse(targetConfig.Attribute("BSL").Value, out protocol))
-                protocol = 1;
+            if (!UInt32.TryParse(targetConfig.Attribute("BSL").Value, out value))
+                value = 1;
 
-            switch(protocol)
+            switch(value)
             {
                 case 2:
                     BslProtocol = BslProtocol.V2;
@@ -40,13 +40,13 @@ namespace BSL_Tools.Settings
                     break;
             }
 
-            if (!UInt32.TryParse(targetConfig.Attribute("PROTECT").Value, out protocol))
-                protocol = 0;
+            if (!UInt32.TryParse(targetConfig.Attribute("PROTECT").Value, out value))
+                value = 0;
 
-            if (protocol > 7)
-                protocol = 0;
+            if (value > 7)
+                value = 0;
 
-            Protection = protocol;
+            Protection = value;
             Passphrase = targetConfig.Attribute("PASS").Value;
         }
     };

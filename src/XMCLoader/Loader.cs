@@ -96,7 +96,7 @@ namespace XMCLoader
       return false;
     }
 
-    public bool Load(string hexFile, uint crcPos, bool quite)
+    public bool Load(string hexFile, uint crcPos, bool quiet)
     {
 
       bool ok = true;
@@ -184,24 +184,24 @@ namespace XMCLoader
         }
       }
 
-      uint readedCrc;
+      uint readCrc;
       if (ok)
       {
         if (EnableLog) Console.Write("\nProgram CRC32");
-        if (!_xc.ProgramCrc(AppStartAddress, _hexFile.HighestAddress, out readedCrc))
+        if (!_xc.ProgramCrc(AppStartAddress, _hexFile.HighestAddress, out readCrc))
         {
           Console.WriteLine("\nERROR: CRC32 programming error");
           ok = false;
         }
-        else if (readedCrc != calcedCrc)
+        else if (readCrc != calcedCrc)
         {
           ok = false;
           Console.WriteLine("\nERROR: The firmware has calculated a different CRC32 value!");
-          Console.WriteLine("The firmware CRC32 is 0x" + readedCrc.ToString("X8") + " expected value 0x" + calcedCrc.ToString("X8"));
+          Console.WriteLine("The firmware CRC32 is 0x" + readCrc.ToString("X8") + " expected value 0x" + calcedCrc.ToString("X8"));
         }
         else
         {
-          Console.WriteLine("\nThe calculated CRC32 value is    0x" + readedCrc.ToString("X8"));
+          Console.WriteLine("\nThe calculated CRC32 value is    0x" + readCrc.ToString("X8"));
         }
       }
 
@@ -231,7 +231,7 @@ namespace XMCLoader
       return ok;
     }
 
-    public bool LoadZip(string zipFile, uint crcPos, bool quite)
+    public bool LoadZip(string zipFile, uint crcPos, bool quiet)
     {
       //DZP firmware contains header info + Update Firmware
       try
@@ -328,24 +328,24 @@ namespace XMCLoader
             }
           }
 
-          uint readedCrc;
+          uint readCrc;
           if (ok)
           {
             if (EnableLog) Console.Write("\nProgram CRC32");
-            if (!_xc.ProgramCrc(firmwareStart, lastAddress, out readedCrc))
+            if (!_xc.ProgramCrc(firmwareStart, lastAddress, out readCrc))
             {
               Console.WriteLine("\nERROR: CRC32 programming error");
               ok = false;
             }
-            else if (readedCrc != calcedCrc)
+            else if (readCrc != calcedCrc)
             {
               ok = false;
               Console.WriteLine("\nERROR: The firmware has calculated a different CRC32 value!");
-              Console.WriteLine("The firmware CRC32 is 0x" + readedCrc.ToString("X8") + " expected value 0x" + calcedCrc.ToString("X8"));
+              Console.WriteLine("The firmware CRC32 is 0x" + readCrc.ToString("X8") + " expected value 0x" + calcedCrc.ToString("X8"));
             }
             else
             {
-              Console.WriteLine("\nThe calculated CRC32 value is    0x" + readedCrc.ToString("X8"));
+              Console.WriteLine("\nThe calculated CRC32 value is    0x" + readCrc.ToString("X8"));
             }
           }
 
@@ -550,12 +550,12 @@ namespace XMCLoader
         {
           var cap = queryObj["Caption"];
           var did = queryObj["DeviceID"];
-          var de = did == null ? "---" : did.ToString();
-          var ca = cap == null ? "---" : cap.ToString();
-          if ((cap != null) && IsPekPort(ca, de))
+          var deviceId = did == null ? "---" : did.ToString();
+          var caption = cap == null ? "---" : cap.ToString();
+          if ((cap != null) && IsPekPort(caption, deviceId))
           {
-            System.Diagnostics.Trace.WriteLine("found " + ca + " on " + de);
-            _portText = ParseCom(ca);
+            System.Diagnostics.Trace.WriteLine("found " + caption + " on " + deviceId);
+            _portText = ParseCom(caption);
             return _portText;
           }
         }
@@ -581,23 +581,23 @@ namespace XMCLoader
       Console.WriteLine("PEK device found, start bootloader...");
       try
       {
-        using SerialPort _serialPort = new SerialPort(_portText,
+        using SerialPort serialPort = new SerialPort(_portText,
             115200,
             Parity.None,
             8,
             StopBits.One);
-        _serialPort.Handshake = Handshake.RequestToSend;
-        _serialPort.WriteTimeout = 100;
-        _serialPort.ReadTimeout = 100;
-        _serialPort.WriteBufferSize = 1000;
-        _serialPort.ReadBufferSize = 1000;
-        _serialPort.Open();
+        serialPort.Handshake = Handshake.RequestToSend;
+        serialPort.WriteTimeout = 100;
+        serialPort.ReadTimeout = 100;
+        serialPort.WriteBufferSize = 1000;
+        serialPort.ReadBufferSize = 1000;
+        serialPort.Open();
         System.Diagnostics.Trace.WriteLine("connected to " + _portText);
         byte[] b = new byte[] { 0x02, 0x07, 0x00, 0xff, 0xff, 0xff, 0xff, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-        _serialPort.Write(b, 0, b.Length);
+        serialPort.Write(b, 0, b.Length);
         success = true;
         System.Threading.Thread.Sleep(100);
-        _serialPort.Close();
+        serialPort.Close();
         return true;
       }
       catch (UnauthorizedAccessException ex1)

@@ -12,10 +12,10 @@ namespace XMCLoader
         static int Main(string[] args)
         {
             String fwName = "";
-            uint connectionPosition = 0xC000401C;
-            uint crcPosition = 0x81;
+            uint crcPosition = 0xC000401C;
+            uint pid = 0x81;
             uint vid = 0x0640;
-            bool quiteMode = false;
+            bool quietMode = false;
             bool noZip = false;
 
             PrintHeader();
@@ -52,7 +52,7 @@ namespace XMCLoader
                             PrintHelp();
                             return 11;
                         }
-                        connectionPosition = Utils.ConvertHex(argv[1]);
+                        crcPosition = Utils.ConvertHex(argv[1]);
                         break;
 
                     case "-VID":
@@ -70,11 +70,11 @@ namespace XMCLoader
                             break;
                         }
 
-                        crcPosition = para;
+                        pid = para;
                         break;
 
                     case "-Q":
-                        quiteMode = true;
+                        quietMode = true;
                         break;
 
                     case "-NOZIP":
@@ -105,17 +105,17 @@ namespace XMCLoader
             }
 
             Loader l = new Loader();
-            l.PID = (ushort)crcPosition;
+            l.PID = (ushort)pid;
             l.VID = (ushort)vid;
 
             bool ret;
 
             if(noZip)
-                ret = l.Load(fwName, connectionPosition, quiteMode);
+                ret = l.Load(fwName, crcPosition, quietMode);
             else
-                ret = l.LoadZip(fwName, connectionPosition, quiteMode);
+                ret = l.LoadZip(fwName, crcPosition, quietMode);
 
-            if(ret && !quiteMode)
+            if(ret && !quietMode)
                 Console.WriteLine("SUCCESS!");
 
             return ret?0:20;
