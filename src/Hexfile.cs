@@ -448,19 +448,16 @@ using static AppComponents;
                     UInt32 recordType        = CharToU8 (s, 7);
                     UInt32 addressLowWord    = CharToU16(s, 3);
                     UInt32 numDataBytes      = CharToU8(s, 1);
-                    UInt32 startSegmentAddr  = addressHighWord;
-                    UInt32 endSegmentAddr    = addressHighWord;
 
                     switch (recordType)
                     {
                         case 0: // data      
                             byte[] data = new byte[numDataBytes];
-                            endSegmentAddr = startSegmentAddr + addressLowWord;
                             for (UInt32 i = 0; i < numDataBytes; i++)
                             {
                                 data[i] = (byte) CharToU8(s, 9 + 2 * (int) i);
                             }
-                            _nvm.Write(endSegmentAddr, data);
+                            _nvm.Write(addressHighWord + addressLowWord, data);
                             break;
 
                         case 1:   // end of file

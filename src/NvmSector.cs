@@ -51,7 +51,7 @@ namespace BSL_Tools
         uint n = _pages[page].Write(addr, data, start);
         if (n == 0) break;
         start += n;
-        addr += (uint)n;
+        addr += n;
         page += 1;
       }
       return true;
@@ -74,7 +74,7 @@ namespace BSL_Tools
         uint n = _pages[page].Write(addr, data, pos + len);
         if (n == 0) break;
         len += n;
-        addr += (uint)n;
+        addr += n;
         page += 1;
         if (page >= _pages.Length) break;
       }

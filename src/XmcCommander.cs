@@ -1647,7 +1647,7 @@ namespace BSL_Tools
             {
                 byte[] buf = new byte[64];
                 buf[0] = 0x02;
-                buf[1] = (byte)((uint)pktNr + 1);
+                buf[1] = (byte)(pktNr + 1);
                 for (int i = 0; i < 62; i++)
                 {
                     buf[2 + i] = binary[index + (pktNr * 62) + i];
@@ -1695,7 +1695,7 @@ namespace BSL_Tools
             {
                 if (_uc.Write(buf))
                 {
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     if (_uc.Read(out buf)) CheckAnswer(buf);
                     else _lastError = 2;
                 }
@@ -1732,10 +1732,10 @@ namespace BSL_Tools
         /// 
         public uint BytesToUint32(byte[] ba, int index)
         {
-            uint result = (uint)((uint)ba[index++] << 24);
-            result += (uint)((uint)ba[index++] << 16);
-            result += (uint)((uint)ba[index++] << 8);
-            result += (uint)((uint)ba[index]);
+            uint result = (uint)ba[index++] << 24;
+            result += (uint)ba[index++] << 16;
+            result += (uint)ba[index++] << 8;
+            result += ba[index];
 
             return result;
         } // BytesToUint32()

@@ -309,7 +309,7 @@ namespace BSL_Tools.BootstrapLoader
             {
                 case ConnectionMode.NormalLIN:
                     bsl = new BslNormalLin(_xc);
-                    waitTimeout = AppComponents.BslConfiguration.Baudrate == 9600 ? (uint)(3000) : (uint)(1500);
+                    waitTimeout = AppComponents.BslConfiguration.Baudrate == 9600 ? 3000u : 1500u;
                     break;
                 case ConnectionMode.FastLIN:
                 case ConnectionMode.FastLINOnly:
@@ -780,7 +780,7 @@ namespace BSL_Tools.BootstrapLoader
                 if (AppComponents.BslConfiguration.ConnectionMode != ConnectionMode.NormalLIN)
                 {
                     BslUart bsl = new BslUart(_xc);
-                    _lastCommandSuccess = bsl.Read100Tp((byte)page, out data);
+                    _lastCommandSuccess = bsl.Read100Tp(page, out data);
                     if (_lastCommandSuccess == true)
                     {
                         Thread.Sleep(100);
@@ -789,9 +789,7 @@ namespace BSL_Tools.BootstrapLoader
                         if (_lastCommandSuccess == true)
                         {
                             // the page's answer was checked by WaitForSchedule and stands in data
-                            byte[] frames = data;
-
-                            if ((_lastCommandSuccess == true) && (frames != null))
+                            if ((_lastCommandSuccess == true) && (data != null))
                             {
                                 LogMessage("BSL read 100tp", "page " + page + " success", AppComponents.MessageColorInfo);
                             }
@@ -1283,7 +1281,7 @@ namespace BSL_Tools.BootstrapLoader
         protected bool EraseRange(uint rangeStart, uint rangeEnd)
         {
             BslNormalLin bsl = AppComponents.BslConfiguration.ConnectionMode == ConnectionMode.NormalLIN ?
-                    new BslNormalLin(_xc) : (BslNormalLin)new BslUart(_xc);
+                    new BslNormalLin(_xc) : new BslUart(_xc);
             bool success = true;
             LastErrorCode = 0;
             uint currentStart = rangeStart;

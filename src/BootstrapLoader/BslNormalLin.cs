@@ -581,7 +581,7 @@ namespace BSL_Tools.BootstrapLoader {
     protected virtual uint RecalcTimeout(uint timeout) {
       double correction = this.FGen.FrameCount / 4.0;
       correction *= 115200.0 / AppComponents.BslConfiguration.Baudrate;
-      timeout = (uint)((double)timeout * correction);
+      timeout = (uint)(timeout * correction);
       return timeout;
     }
   }

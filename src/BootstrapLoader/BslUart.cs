@@ -50,8 +50,8 @@ namespace BSL_Tools.BootstrapLoader
     public override bool EraseFull()
     {
       UartFGen.Reset();
-      UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.RepeatControl, new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0xc0 }, (BSL_Tools.FrameGenerator.BasicFrame.DelayTime)(AppComponents.BslConfiguration.NvmSize > 2048 ?
-        BSL_Tools.FrameGenerator.BasicFrame.DelayTime.Max200Ms : BSL_Tools.FrameGenerator.BasicFrame.DelayTime.Max100Ms), 1, false);
+      UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.RepeatControl, new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0xc0 }, AppComponents.BslConfiguration.NvmSize > 2048 ?
+        BSL_Tools.FrameGenerator.BasicFrame.DelayTime.Max200Ms : BSL_Tools.FrameGenerator.BasicFrame.DelayTime.Max100Ms, 1, false);
       UartFGen.AddResponseFrame(FrameGenerator.BasicFrame.DelayTime.Max200Ms, 1, true);
 
       AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -95,9 +95,7 @@ namespace BSL_Tools.BootstrapLoader
       // 128-byte frame, even when start is already at or past end.
       while ((start & 0xfff) != 0)
       {
-        byte[] buf1;
-        buf1 = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 };
-        buf = buf1;
+        buf = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 };
         SetAddress(start, buf);
         UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, false);
         UartFGen.AddResponseFrame(FrameGenerator.BasicFrame.DelayTime.Max1Ms, 1, true);
@@ -110,9 +108,7 @@ namespace BSL_Tools.BootstrapLoader
       // does not pass end; otherwise the rest falls through to 128-byte frames.
       while ((start & 0xfff) == 0 && start + 0x1000 - 1 <= end)
       {
-        byte[] buf1;
-        buf1 = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x40 };
-        buf = buf1;
+        buf = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x40 };
         SetAddress(start, buf);
         UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, false);
         UartFGen.AddResponseFrame(FrameGenerator.BasicFrame.DelayTime.Max1Ms, 1, true);
@@ -121,9 +117,7 @@ namespace BSL_Tools.BootstrapLoader
       // A trailing piece shorter than 128 bytes gets no frame.
       while (start + 0x80 - 1 <= end)
       {
-        byte[] buf1;
-        buf1 = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 };
-        buf = buf1;
+        buf = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 };
         SetAddress(start, buf);
         UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, false);
         UartFGen.AddResponseFrame(FrameGenerator.BasicFrame.DelayTime.Max1Ms, 1, true);
@@ -180,10 +174,7 @@ namespace BSL_Tools.BootstrapLoader
     public override bool ErasePage(uint start)
     {
       UartFGen.Reset();
-      byte[] buf;
-      byte[] buf1;
-      buf1 = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 };
-      buf = buf1;
+      byte[] buf = new byte[] { 0x00, 0x04, 0x00, 0x00, 0x00, 0x00, 0x00 };
       SetAddress(start, buf);
       UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, 1, false);
       UartFGen.AddResponseFrame(FrameGenerator.BasicFrame.DelayTime.Max50Ms, 1, true);
@@ -542,7 +533,6 @@ namespace BSL_Tools.BootstrapLoader
     /// </summary>
     public override ScheduleState GetScheduleState()
     {
-      ScheduleState state;
       if (CurrentState == ScheduleState.executing)
       {
         AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -553,9 +543,7 @@ namespace BSL_Tools.BootstrapLoader
         }
         else
         {
-          state = Xc.GetScheduleState(ActiveSchedule);
-
-          CurrentState = state;
+          CurrentState = Xc.GetScheduleState(ActiveSchedule);
 
           // Once the schedule stops, subscriber answers are loaded into UartFGen; if loading
           // fails, the result is forced to erroneus even when Xc reported success.
@@ -647,7 +635,7 @@ namespace BSL_Tools.BootstrapLoader
       {
         timeout = RecalcTimeout(timeout);
 
-        System.Threading.Thread.Sleep(10);
+        Thread.Sleep(10);
 
         DateTime start = DateTime.Now;
         // In DebugMode the timeout is ignored and the state is polled just twice, 100 ms apart.
@@ -657,7 +645,7 @@ namespace BSL_Tools.BootstrapLoader
             CurrentState = GetScheduleState();
             if (CurrentState != ScheduleState.executing)
               break;
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
           }
         else
           while (DateTime.Now.Subtract(start).TotalMilliseconds < timeout)
@@ -671,7 +659,7 @@ namespace BSL_Tools.BootstrapLoader
             // During the first 100 ms the polls run back to back; after that each poll is followed
             // by a 100 ms sleep.
             if (elapsed.TotalMilliseconds > 100)
-              System.Threading.Thread.Sleep(100);
+              Thread.Sleep(100);
           }
 
         // A schedule still running at the deadline is stopped and marked erroneus.
@@ -722,9 +710,7 @@ namespace BSL_Tools.BootstrapLoader
 
       if (setAddress)
       {
-        byte[] buf1;
-        buf1 = new byte[] { 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x00 };
-        buf = buf1;
+        buf = new byte[] { 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x00 };
         SetAddress(start, buf);
         // Byte 4 or byte 6 of the address frame is overwritten with 0x82, depending on Is8Bit.
         if (AppComponents.BslConfiguration.Is8Bit)
@@ -869,15 +855,11 @@ namespace BSL_Tools.BootstrapLoader
         // addr >> 15 and addr >> 7 (addr / 128), so 0x1200 gives 0x00 and 0x24.
         if (AppComponents.BslConfiguration.Is8Bit)
         {
-          byte[] buf1;
-          buf1 = new byte[] { 0x00, 0x0a, (byte)(fullAddr >> 8), (byte)fullAddr, 0x00, 0x00, 0xc0 };
-          buf = buf1;
+          buf = new byte[] { 0x00, 0x0a, (byte)(fullAddr >> 8), (byte)fullAddr, 0x00, 0x00, 0xc0 };
         }
         else
         {
-          byte[] buf1;
-          buf1 = new byte[] { 0x00, 0x0a, (byte)(fullAddr >> 15), (byte)(fullAddr >> 7), 0x00, 0x00, 0xc0 };
-          buf = buf1;
+          buf = new byte[] { 0x00, 0x0a, (byte)(fullAddr >> 15), (byte)(fullAddr >> 7), 0x00, 0x00, 0xc0 };
         }
 
 
@@ -918,10 +900,7 @@ namespace BSL_Tools.BootstrapLoader
 
       UartFGen.Reset();
 
-      byte[] buf;
-      byte[] buf1;
-      buf1 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-      buf = buf1;
+      byte[] buf = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
       SetAddress(start - AppComponents.BslConfiguration.RamStart, buf);
       if (AppComponents.BslConfiguration.Is8Bit)
@@ -957,12 +936,12 @@ namespace BSL_Tools.BootstrapLoader
       // Frames 0 and 1 go as short frames, frame 2 as a long frame, and frames 3 and 4 through
       // SendLinFrames.
       if (!Xc.AddUartFrames(0, UartFGen.GetFrameDescriptors(0, UartFGen.FrameCount)))
-        return false; if (!Xc.SendUartFrames(0, 2, UartFGen.GetFrameData(0, 2)))
+        return false;
+      if (!Xc.SendUartFrames(0, 2, UartFGen.GetFrameData(0, 2)))
         return false;
 
       AppComponents.CommonDataViewModel.WaitForNextCommand();
 
-      UartFGen.GetFrameData(2, 1);
       if (!Xc.SendUartLongFrame(2, UartFGen.GetFrameData(2, 1)))
         return false;
 
@@ -1005,8 +984,7 @@ namespace BSL_Tools.BootstrapLoader
     protected bool Upload100Tp(byte page)
     {
       UartFGen.Reset();
-      byte[] buf;
-      buf = new byte[] { 0x00, 0x0a, 0x00, 0x00, 0x00, (byte)(0x10 + page), 0xf0 };
+      byte[] buf = new byte[] { 0x00, 0x0a, 0x00, 0x00, 0x00, (byte)(0x10 + page), 0xf0 };
 
       UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher, buf, FrameGenerator.BasicFrame.DelayTime.Max10Ms, 129, false);
       UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Subscriber, new byte[129], FrameGenerator.BasicFrame.DelayTime.Max10Ms, true);

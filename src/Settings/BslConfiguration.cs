@@ -242,7 +242,7 @@ namespace BSL_Tools.Settings
             xmlWriter.WriteAttributeString("Baudrate", _baudrate.ToString());
 
             // set voltage
-            xmlWriter.WriteAttributeString("Voltage", (int)_voltage == 0 ? "3.3V" : "5V");
+            xmlWriter.WriteAttributeString("Voltage", _voltage == OutputVoltageType.V33 ? "3.3V" : "5V");
 
             // set Vs_Pin
             xmlWriter.WriteAttributeString("VS_Pin", ((int)AppComponents.BslConfiguration.VsFunction).ToString());

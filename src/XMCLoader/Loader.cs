@@ -240,24 +240,18 @@ namespace XMCLoader
         using (var decompression = new GZipStream(zipFileStream, CompressionMode.Decompress))
         {
           byte[] buffer = new byte[4];
-          int offset = 0;
           // type: 11223344 = PEK, BSL otherwise
           decompression.Read(buffer, 0, 4);
-          offset += 4;
           int iType = BitConverter.ToInt32(buffer, 0);
           isPekFirmware = (iType == 11223344);
 
           decompression.Read(buffer, 0, 4);
-          offset += 4;
           MajorVersion = BitConverter.ToInt32(buffer, 0);
           decompression.Read(buffer, 0, 4);
-          offset += 4;
           MinorVersion = BitConverter.ToInt32(buffer, 0);
           decompression.Read(buffer, 0, 4);
-          offset += 4;
           SubVersion = BitConverter.ToInt32(buffer, 0);
           decompression.Read(buffer, 0, 4);
-          offset += 4;
           firmwareStart = BitConverter.ToUInt32(buffer, 0);
           MemoryStream memoryStream = new MemoryStream();
           decompression.CopyTo(memoryStream);
@@ -600,12 +594,12 @@ namespace XMCLoader
         serialPort.Close();
         return true;
       }
-      catch (UnauthorizedAccessException ex1)
+      catch (UnauthorizedAccessException)
       {
         string message = "UnauthorizedAccessException, access is denied to the port" + _portText + ".";
         Console.WriteLine(message, "COM Port Open Error");
       }
-      catch (InvalidOperationException ex2)
+      catch (InvalidOperationException)
       {
         string message = "InvalidOperationException, the port " + _portText + " is already open.";
         Console.WriteLine(message, "COM Port Open Error");
