@@ -248,7 +248,7 @@ using static AppComponents;
 
             if (_type == ContentType.XmcContent)
             {
-                if ( _lowestAddress < 0x0C004000 ||
+                if ( _lowestAddress < XmcCommander.FLASH_START ||
                     ( _lowestAddress >= _highestAddress))
                 {
                     LastErrorText = "invalid address range (outside of flash)";

@@ -44,7 +44,7 @@ namespace BSL_Tools
         public const uint UC_FATAL_ERROR = 0xffff0000;
         private const int MAX_FRAME_DATA_LENGTH = 62;
         /// <summary>
-        /// Size of the buffer Read allocates; Write demands the same length through a literal 64.
+        /// Size of the buffer Read allocates, and the length Write demands.
         /// </summary>
         public const uint UC_MAX_LENGTH = 64;
 
@@ -187,7 +187,7 @@ namespace BSL_Tools
             // instance; a Mutex must be released by the thread that acquired it.
             _mtx = new Mutex();
 
-            VID = 1600;
+            VID = XmcCommander.EvtelorVid;
             PID = 129;
 
             _lastError = 0;
@@ -282,7 +282,7 @@ namespace BSL_Tools
             }
             // Connected only when the native open returned exactly UC_SUCCESS (0); any other code,
             // such as UC_OPEN_ERROR or UC_NODEVICE, leaves the object closed.
-            _connected = (0 == _lastError);
+            _connected = (UC_SUCCESS == _lastError);
             // The code is logged in hex without a prefix, e.g. "4" for UC_OPEN_ERROR.
             if (EnableLog) AppComponents.CommonDataViewModel.AddApplicationMessage("USB", "Open result " + _lastError.ToString("X"), AppComponents.MessageColorComment);
             return _connected;
@@ -447,7 +447,7 @@ namespace BSL_Tools
         {
             // Frames must be exactly 64 bytes; any other length is rejected with UC_WR_ERROR
             // before the native call, so callers pad their frames to this size.
-            if (data.Length != 64)
+            if (data.Length != UC_MAX_LENGTH)
             {
                 _lastError = UC_WR_ERROR;
                 AppComponents.CommonDataViewModel.AddApplicationMessage("USB", "Write - wrong length " + data.Length, AppComponents.MessageColorError);

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Diagnostics;
 
 using static BSL_Tools.AppComponents;
+using static BSL_Tools.UsbComm;
 using BSL_Tools.Settings;
 
 namespace BSL_Tools
@@ -174,7 +175,7 @@ namespace BSL_Tools
             if (!ReserveMutex(100))
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Open - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
@@ -192,7 +193,7 @@ namespace BSL_Tools
             catch (Exception ex)
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", ex.Message, MessageColorError);
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
             }
             _mtx.ReleaseMutex();
             if (ReserveMutex(100)) _mtx.ReleaseMutex();
@@ -215,7 +216,7 @@ namespace BSL_Tools
                 if (!ReserveMutex(100))
                 {
                     if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Close - NO MUTEX", MessageColorError);
-                    _lastError = 0x40;
+                    _lastError = UC_PARAMETER_ERROR;
                     return false;
                 }
 
@@ -226,7 +227,7 @@ namespace BSL_Tools
                 catch (Exception ex)
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", ex.Message, MessageColorError);
-                    _lastError = 0xFFFF0000;
+                    _lastError = UC_FATAL_ERROR;
                 }
                 _mtx.ReleaseMutex();
             }
@@ -286,11 +287,11 @@ namespace BSL_Tools
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "Get Version - NO MUTEX", MessageColorError);
                 }
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
                 return v;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x10;
             _lastError = 0;
@@ -301,16 +302,16 @@ namespace BSL_Tools
                 {
                     if (_uc.Read(out buf))
                     {
-                        if (buf[0] != 0x11 || buf[1] != 0x55) _lastError = 0x30;
+                        if (buf[0] != 0x11 || buf[1] != 0x55) _lastError = UC_WRONG_ANSWER;
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "Get Version - " + ex.Message, MessageColorError);
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
             }
             _mtx.ReleaseMutex();
 
@@ -346,12 +347,12 @@ namespace BSL_Tools
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "Get Memory Settings - NO MUTEX", MessageColorError);
                 }
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return info;
             }
 
             // Send "get memory settings" request.
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x11;
             _lastError = 0;
@@ -362,11 +363,11 @@ namespace BSL_Tools
                 {
                     if (_uc.Read(out buf))
                     {
-                        if (buf[0] != 0x11) _lastError = 0x30;
+                        if (buf[0] != 0x11) _lastError = UC_WRONG_ANSWER;
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
@@ -400,12 +401,12 @@ namespace BSL_Tools
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "Start bootloader - NO MUTEX", MessageColorError);
                 }
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
             // Send "StartBootloader" request.
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x99;
             _lastError = 0;
@@ -415,9 +416,9 @@ namespace BSL_Tools
                 if (_uc.Write(buf))
                 {
                     if (_uc.Read(out buf)) CheckAnswer(buf);
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
@@ -438,12 +439,12 @@ namespace BSL_Tools
             if (!ReserveMutex(100))
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Clear the Update Flag - NO MUTEX", MessageColorError);
-                _lastError = 0x40; 
+                _lastError = UC_PARAMETER_ERROR; 
                 return false;
             }
 
             // Send "ClearUpdateFlag" request.
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x22;
             _lastError = 0;
@@ -453,9 +454,9 @@ namespace BSL_Tools
                 if (_uc.Write(buf))
                 {
                     if (_uc.Read(out buf)) CheckAnswer(buf);
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
@@ -479,12 +480,12 @@ namespace BSL_Tools
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "Execute Reset - NO MUTEX", MessageColorError);
                 }
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
             // Send "ExecuteReset" request.
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x40;
             _lastError = 0;
@@ -494,9 +495,9 @@ namespace BSL_Tools
                 if (_uc.Write(buf))
                 {
                     if (_uc.Read(out buf)) CheckAnswer(buf);
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
@@ -520,19 +521,19 @@ namespace BSL_Tools
                 0 != (length % XMC_FLASH_PAGE_SIZE) ||
                 (start + length) > (FLASH_END + 1) || 0 == length)
             {
-                _lastError = 0x40; // 64 wrong parameter
+                _lastError = UC_PARAMETER_ERROR;
             }
             else
             {
                 if (!ReserveMutex(100))
                 {
                     if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Erase - NO MUTEX", MessageColorError);
-                    _lastError = 0x40;
+                    _lastError = UC_PARAMETER_ERROR;
                     return false;
                 }
                 _mutexChecked = true;
 
-                byte[] buf = new byte[64];
+                byte[] buf = new byte[UC_MAX_LENGTH];
                 buf[0] = 0x01;
                 buf[1] = 0x01;
                 Uint32ToBytes(start, buf, 2);
@@ -546,9 +547,9 @@ namespace BSL_Tools
                     if (_uc.Write(buf))
                     {
                         if (_uc.Read(out buf)) CheckAnswer(buf);
-                        else _lastError = 2;
+                        else _lastError = UC_RD_ERROR;
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
                 catch (Exception ex)
                 {
@@ -581,14 +582,14 @@ namespace BSL_Tools
                 0 != (length % XMC_FLASH_PAGE_SIZE) ||
                 (start + length) > (FLASH_END + 1) || 0 == length)
             {
-                _lastError = 0x40; // 64 wrong parameter
+                _lastError = UC_PARAMETER_ERROR;
             }
             else
             {
                 if (!ReserveMutex(100))
                 {
                     if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Program - NO MUTEX", MessageColorError);
-                    _lastError = 0x40;
+                    _lastError = UC_PARAMETER_ERROR;
                     return false;
                 }
                 _mutexChecked = true;
@@ -643,20 +644,20 @@ namespace BSL_Tools
 
             if (startAddress < FLASH_START || endAddress > FLASH_END)
             {
-                _lastError = 0x40; // 64 wrong parameter
+                _lastError = UC_PARAMETER_ERROR;
             }
             else
             {
                 if (!ReserveMutex(100))
                 {
                     if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Program CRC - NO MUTEX", MessageColorError);
-                    _lastError = 0x40;
+                    _lastError = UC_PARAMETER_ERROR;
                     return false;
                 }
                 _mutexChecked = true;
 
                 // Create and send command.
-                byte[] buf = new byte[64];
+                byte[] buf = new byte[UC_MAX_LENGTH];
                 buf[0] = 0x01;
                 buf[1] = 0x03;
                 Uint32ToBytes(startAddress, buf, 2);
@@ -676,11 +677,11 @@ namespace BSL_Tools
                                 crc = BytesToUint32(buf, 1);
                                 crc = Utils.Reverse(crc);
                             }
-                            else _lastError = 2;
+                            else _lastError = UC_RD_ERROR;
                         }
-                        else _lastError = 2;
+                        else _lastError = UC_RD_ERROR;
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
                 catch (Exception ex)
                 {
@@ -714,11 +715,11 @@ namespace BSL_Tools
             if (!ReserveMutex(100))
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Configure   - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x02;
             buf[2] = nad;
@@ -776,7 +777,7 @@ namespace BSL_Tools
         {
             if (table.Length != 8) return false;
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x03;
             table.CopyTo(buf, 2);
@@ -784,7 +785,7 @@ namespace BSL_Tools
             if (!ReserveMutex(100))
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Set Delay Table - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
@@ -825,11 +826,11 @@ namespace BSL_Tools
             if (!ReserveMutex(100))
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Get Schedule State - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return ScheduleState.erroneus;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x30;
             buf[2] = (byte)(type == ScheduleType.LIN ? 1 : 2);
@@ -865,9 +866,9 @@ namespace BSL_Tools
                         }
                         else state = ScheduleState.executing;                      
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 3;
+                else _lastError = UC_WR_ERROR;
             }
             catch (Exception ex)
             {
@@ -912,17 +913,17 @@ namespace BSL_Tools
             if (frameSpec.Length > MaxLinFrames)
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Init LIN    - too much frame specifications", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
             if (!ReserveMutex(100))
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "Init LIN    - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x10;
             buf[2] = (byte)(frameSpec.Length);
@@ -958,17 +959,17 @@ namespace BSL_Tools
             if (start >= _linFrameCount || frames.Length > 49 ||
                 (start + frames.Length / MaxFrameDataCount > _linFrameCount))
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
             if (!ReserveMutex(100))
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "Send LIN    - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x12;
             buf[2] = (byte)(frames.Length / MaxFrameDataCount);
@@ -1000,17 +1001,17 @@ namespace BSL_Tools
         {
             if (repCount > 255)
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
             if (!ReserveMutex(100))
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Start LIN   - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x14;
             buf[2] = (byte)repCount;
@@ -1037,7 +1038,7 @@ namespace BSL_Tools
         /// <returns></returns>
         public bool StopLinSchedule()
         {
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x15;
             try
@@ -1066,11 +1067,11 @@ namespace BSL_Tools
             frames = null;
             if (_linFrameCount == 0 || frameIx.Length > 10)
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x13;
             buf[2] = (byte)(frameIx.Length);
@@ -1096,9 +1097,9 @@ namespace BSL_Tools
                             return true;
                         }
                     }
-                    _lastError = 2;
+                    _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 3;
+                else _lastError = UC_WR_ERROR;
             }
             catch (Exception ex)
             {
@@ -1117,7 +1118,7 @@ namespace BSL_Tools
         {
             if (index >= _linFrameCount)
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
             if (!ReserveMutex(100))
@@ -1126,11 +1127,11 @@ namespace BSL_Tools
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "Exec LIN    - NO MUTEX", MessageColorError);
                 }
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x16;
             buf[2] = (byte)index;
@@ -1166,17 +1167,17 @@ namespace BSL_Tools
             if (count > MaxUartFrames)
             {
                 if (EnableLog) CommonDataViewModel.AddApplicationMessage("XMC", "Init UART   - too much frame specifications", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
             if (!ReserveMutex(100))
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "Init LIN    - NO MUTEX", MessageColorError);
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x20;
             buf[2] = (byte)count;
@@ -1211,11 +1212,11 @@ namespace BSL_Tools
             if (start >= _uartFrameCount || frames.Length > MaxLinFrames ||
                 start + frames.Length / (MaxFrameDataCount / 2) > _uartFrameCount)
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x21;
             buf[2] = (byte)(start);
@@ -1257,11 +1258,11 @@ namespace BSL_Tools
             if (start >= _uartFrameCount || count > MaxFrameDataCount ||
                 (start + count) > _uartFrameCount)
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x22;
             buf[2] = (byte)(count);
@@ -1292,7 +1293,7 @@ namespace BSL_Tools
         {
             frames = null;
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x23;
             buf[2] = (byte)(frameIx.Length);
@@ -1314,9 +1315,9 @@ namespace BSL_Tools
                             return true;
                         }
                     }
-                    _lastError = 2;
+                    _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 3;
+                else _lastError = UC_WR_ERROR;
             }
             catch (Exception ex)
             {
@@ -1336,11 +1337,11 @@ namespace BSL_Tools
             Trace.WriteLine("+StartUartSchedule");
             if (repCount > 255)
             {
-                _lastError = 0x40;
+                _lastError = UC_PARAMETER_ERROR;
                 return false;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x24;
             buf[2] = (byte)repCount;
@@ -1366,7 +1367,7 @@ namespace BSL_Tools
         /// <returns></returns>
         public bool StopUartSchedule()
         {
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x25;
             try
@@ -1395,7 +1396,7 @@ namespace BSL_Tools
             // Maximum number of frame data bytes per packet
             const UInt32 MaxLenFrameData = 59;
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             bool result = false;
             try
             {
@@ -1442,7 +1443,7 @@ namespace BSL_Tools
         {
             frameData = null;
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             int readBytes = 0;
             bool result = false;
             try
@@ -1527,7 +1528,7 @@ namespace BSL_Tools
             catch (Exception)
             { }
             _connected = false;
-            _lastError = 0xFFFF0000;
+            _lastError = UC_FATAL_ERROR;
         } // SetFatalError();
 
         /// <summary>
@@ -1537,7 +1538,7 @@ namespace BSL_Tools
         /// <returns>True on success. See LastError on failure.</returns>
         private bool SendData(byte[] data)
         {
-            _lastError = 3;
+            _lastError = UC_WR_ERROR;
             if (_uc.Write(data))
             {
                 byte[] response;
@@ -1549,9 +1550,9 @@ namespace BSL_Tools
                         _lastError = 0;
                         return true;
                     }
-                    _lastError = 0x31 + ((UInt32)data[1] << 8);
+                    _lastError = UC_NOT_ACK + ((UInt32)data[1] << 8);
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             return false;
         } // SendData()
@@ -1570,11 +1571,11 @@ namespace BSL_Tools
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "Get Version - NO MUTEX", MessageColorError);
                 }
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
                 return v;
             }
 
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x10;
             _lastError = 0;
@@ -1585,16 +1586,16 @@ namespace BSL_Tools
                 {
                     if (_uc.Read(out buf))
                     {
-                        if (buf[0] != 0x11 || buf[1] != 0x55) _lastError = 0x30;
+                        if (buf[0] != 0x11 || buf[1] != 0x55) _lastError = UC_WRONG_ANSWER;
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "Get Version - " + ex.Message, MessageColorError);
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
             }
             _mtx.ReleaseMutex();
 
@@ -1610,7 +1611,7 @@ namespace BSL_Tools
         /// <returns>True on success. See LastError on failure.</returns>
         private bool ProgramBlock1(uint start)
         {
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x01;
             buf[1] = 0x02;
             Uint32ToBytes(start, buf, 2);
@@ -1621,14 +1622,14 @@ namespace BSL_Tools
                 if (_uc.Write(buf))
                 {
                     if (_uc.Read(out buf)) CheckAnswer(buf);
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "ProgramBlock1 - " + ex.Message, MessageColorError);
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
             }
 
             return 0 == _lastError;
@@ -1645,7 +1646,7 @@ namespace BSL_Tools
             // Send four blocks with 62 bytes.
             for (byte pktNr = 0; pktNr < 4; pktNr++)
             {
-                byte[] buf = new byte[64];
+                byte[] buf = new byte[UC_MAX_LENGTH];
                 buf[0] = 0x02;
                 buf[1] = (byte)(pktNr + 1);
                 for (int i = 0; i < 62; i++)
@@ -1660,14 +1661,14 @@ namespace BSL_Tools
                     if (_uc.Write(buf))
                     {
                         if (_uc.Read(out buf)) CheckAnswer(buf);
-                        else _lastError = 2;
+                        else _lastError = UC_RD_ERROR;
                     }
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
                 catch (Exception ex)
                 {
                     CommonDataViewModel.AddApplicationMessage("XMC", "ProgramBlock2 - " + ex.Message, MessageColorError);
-                    _lastError = 0xFFFF0000;
+                    _lastError = UC_FATAL_ERROR;
                 }
                 if (_lastError != 0) break;
             }
@@ -1682,7 +1683,7 @@ namespace BSL_Tools
         /// <returns></returns>
         private bool ProgramBlock3(byte[] binary, int index)
         {
-            byte[] buf = new byte[64];
+            byte[] buf = new byte[UC_MAX_LENGTH];
             buf[0] = 0x03;
             buf[1] = 0x01;
             for (int i = 0; i < 8; i++)
@@ -1697,14 +1698,14 @@ namespace BSL_Tools
                 {
                     Thread.Sleep(100);
                     if (_uc.Read(out buf)) CheckAnswer(buf);
-                    else _lastError = 2;
+                    else _lastError = UC_RD_ERROR;
                 }
-                else _lastError = 2;
+                else _lastError = UC_RD_ERROR;
             }
             catch (Exception ex)
             {
                 CommonDataViewModel.AddApplicationMessage("XMC", "ProgramBlock3 - " + ex.Message, MessageColorError);
-                _lastError = 0xFFFF0000;
+                _lastError = UC_FATAL_ERROR;
             }
 
             return 0 == _lastError;
@@ -1782,7 +1783,7 @@ namespace BSL_Tools
         {
             if (data[0] != 0x11 || data[1] != 0x55) 
             { 
-                _lastError = 0x30; 
+                _lastError = UC_WRONG_ANSWER; 
                 return false; 
             }
 

@@ -52,7 +52,7 @@ namespace BSL_Tools.BootstrapLoader {
         return true;
       }
 
-      if (LinAnswer == 0xFD) {
+      if (LinAnswer == BasicFrame.LinProtectionError) {
         AppComponents.CommonDataViewModel.AddApplicationMessage("Fast-LIN", "cannot switch to fast LIN", AppComponents.MessageColorError);
         AppComponents.CommonDataViewModel.AddApplicationMessage(" ", "Please connect using LIN!", AppComponents.MessageColorError);
       }
@@ -80,7 +80,7 @@ namespace BSL_Tools.BootstrapLoader {
 
         if (s == XmcCommander.ScheduleState.successful) {
           LinAnswer = FGen.CheckSubscribers();
-          if (0x55 != LinAnswer) {
+          if (BasicFrame.LinAck != LinAnswer) {
             s = XmcCommander.ScheduleState.erroneus;
           }
 

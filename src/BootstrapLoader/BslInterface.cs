@@ -99,10 +99,10 @@ namespace BSL_Tools.BootstrapLoader
         /// <returns></returns>
         public bool Connect(byte nad, byte vsPin)
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             if (IsConnected == false)
             {
-                _xc.PID = 0x0A10;
+                _xc.PID = XmcCommander.BslStickPid;
                 _xc.EnableLog = Verbose;
                 IsConnected = _xc.Open(1);
                 if (IsConnected == true)
@@ -158,7 +158,7 @@ namespace BSL_Tools.BootstrapLoader
         /// <returns></returns>
         public bool IsReady()
         {
-            _xc.PID = 0x0A10;
+            _xc.PID = XmcCommander.BslStickPid;
             if (IsConnected == true)
             {
                 return true;
@@ -171,7 +171,7 @@ namespace BSL_Tools.BootstrapLoader
         /// </summary>
         public bool Disconnect()
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             IsConnected = false;
             return _xc.Close();
         }
@@ -232,7 +232,7 @@ namespace BSL_Tools.BootstrapLoader
                         }
                 }
             }
-            if ( LastErrorCode != 0x55)
+            if ( LastErrorCode != BasicFrame.LinAck)
             {
                 AppComponents.CommonDataViewModel.AddApplicationMessage("BSL", "cannot connect: " + 
                     BasicFrame.GetAnswer(LastErrorCode), AppComponents.MessageColorError);
@@ -246,7 +246,7 @@ namespace BSL_Tools.BootstrapLoader
         /// </summary>
         public void Erase()
         {
-            LastErrorCode = 0xEF;
+            LastErrorCode = BasicFrame.LinGenericError;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
             // wait for exclusive access until timeout
@@ -278,7 +278,7 @@ namespace BSL_Tools.BootstrapLoader
 
         private void CheckError()
         {
-            if (_xc.LastError == 0xFFFF0000)
+            if (_xc.LastError == UsbComm.UC_FATAL_ERROR)
             {
                 // Device is disconnected
                 IsConnected = false;
@@ -293,7 +293,7 @@ namespace BSL_Tools.BootstrapLoader
         /// <param name="data">Data to write</param>
         public void Write(uint start, uint end, byte[] data)
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
             uint waitTimeout = 500;
@@ -364,7 +364,7 @@ namespace BSL_Tools.BootstrapLoader
         /// </summary>
         public void Download()
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
             LogMessage("BSL download", "hex file", AppComponents.MessageColorInfo);
@@ -413,7 +413,7 @@ namespace BSL_Tools.BootstrapLoader
 
         public void WriteTp100Page(byte page, byte[] data)
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
             LogMessage("BSL write TP100", "page " + page, AppComponents.MessageColorInfo);
@@ -441,9 +441,9 @@ namespace BSL_Tools.BootstrapLoader
                             _lastCommandSuccess = _xc.GetUartFrames(request, out frames);
                             if ((_lastCommandSuccess == true) && (frames != null))
                             {
-                                if (frames[0] == 0x55) // RESPONSE_ERROR must be 0x55 to show no error
+                                if (frames[0] == BasicFrame.LinAck) // RESPONSE_ERROR must be 0x55 to show no error
                                 {
-                                    if (frames[1] == 0x55)
+                                    if (frames[1] == BasicFrame.LinAck)
                                     {
                                         _lastCommandSuccess = true;
                                     }
@@ -484,7 +484,7 @@ namespace BSL_Tools.BootstrapLoader
         public void Verify()
         {
             _lastCommandSuccess = false;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             if (AppComponents.BslConfiguration.ConnectionMode == ConnectionMode.NormalLIN)
             {
@@ -517,7 +517,7 @@ namespace BSL_Tools.BootstrapLoader
 
             int cntVerifyError = 0;
             _lastCommandSuccess = true;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             uint address = AppComponents.CommonDataViewModel.HexFile.LowestAddress;
             while (address < AppComponents.CommonDataViewModel.HexFile.HighestAddress)
             {
@@ -563,7 +563,7 @@ namespace BSL_Tools.BootstrapLoader
                     if (originData[i] != readOutData[i])
                     {
                         _lastCommandSuccess = false;
-                        LastErrorCode = 0xC0;
+                        LastErrorCode = BasicFrame.LinVerifyError;
                         LogMessage("Verify", "verify error at 0x" + (address + i).ToString("X8") + " hex file 0x" + originData[i].ToString("x2") +
                             "!= NVM 0x" + readOutData[i].ToString("X2"), AppComponents.MessageColorError);
                         if (cntVerifyError++ > 16)
@@ -586,7 +586,7 @@ namespace BSL_Tools.BootstrapLoader
         public void Protection(byte password)
         {
             _lastCommandSuccess = false;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
 
             // wait for exclusive access until timeout
@@ -614,7 +614,7 @@ namespace BSL_Tools.BootstrapLoader
         public void Protection(ulong password)
         {
             _lastCommandSuccess = false;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
 
             // wait for exclusive access until timeout
@@ -676,7 +676,7 @@ namespace BSL_Tools.BootstrapLoader
         {
             data = null;
             _lastCommandSuccess = false;
-            LastErrorCode = 0xF7;
+            LastErrorCode = BasicFrame.LinTimeout;
             if (AppComponents.BslConfiguration.ConnectionMode == ConnectionMode.NormalLIN)
             {
                 return;
@@ -698,7 +698,7 @@ namespace BSL_Tools.BootstrapLoader
             if (bsl.ReadNvm(start, (end - start + 1), out data, true) == true)
             {
                 _lastCommandSuccess = true;
-                LastErrorCode = 0x55;
+                LastErrorCode = BasicFrame.LinAck;
             }
             else
             {
@@ -721,7 +721,7 @@ namespace BSL_Tools.BootstrapLoader
         {
             LogMessage("BSL read out", "file " + fileName, AppComponents.MessageColorInfo);
             DateTime startTime = DateTime.Now;
-            LastErrorCode = 0xF7;
+            LastErrorCode = BasicFrame.LinTimeout;
             byte[] result = new byte[end - start + 1];
             int resultIndex = 0;
             // do the read-out in block of 1024 Bytes
@@ -765,7 +765,7 @@ namespace BSL_Tools.BootstrapLoader
         public void ReadTp100Page(byte page, out byte[] data)
         {
             data = null;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             _lastCommandSuccess = false;
             LogMessage("BSL read 100TP", "page " + page, AppComponents.MessageColorInfo);
 
@@ -853,7 +853,7 @@ namespace BSL_Tools.BootstrapLoader
             {
                 _lastCommandSuccess = bsl.WaitForSchedule(200);
             }
-            LastErrorCode = (_lastCommandSuccess == true ? ((byte)0x55) : bsl.LinAnswer);
+            LastErrorCode = (_lastCommandSuccess == true ? BasicFrame.LinAck : bsl.LinAnswer);
             return _lastCommandSuccess;
         }
 
@@ -871,7 +871,7 @@ namespace BSL_Tools.BootstrapLoader
             {
                 _lastCommandSuccess = bsl.WaitForSchedule(200);
             }
-            LastErrorCode = (_lastCommandSuccess == true ? ((byte)0x55) : bsl.LinAnswer);
+            LastErrorCode = (_lastCommandSuccess == true ? BasicFrame.LinAck : bsl.LinAnswer);
             return _lastCommandSuccess;
         }
 

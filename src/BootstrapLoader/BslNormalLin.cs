@@ -408,7 +408,7 @@ namespace BSL_Tools.BootstrapLoader {
 
           case XmcCommander.ScheduleState.erroneus:
             if (this.LinAnswer == 0)
-              this.LinAnswer = 0xF7;
+              this.LinAnswer = BasicFrame.LinTimeout;
             break;
 
           default:
@@ -452,7 +452,7 @@ namespace BSL_Tools.BootstrapLoader {
       // analyze state
       if (state == XmcCommander.ScheduleState.successful) {
         this.LinAnswer = this.FGen.CheckSubscribers();
-        if (0x55 != this.LinAnswer) {
+        if (BasicFrame.LinAck != this.LinAnswer) {
           this.CurrentState = XmcCommander.ScheduleState.erroneus;
           state = this.CurrentState;
         }
@@ -530,9 +530,9 @@ namespace BSL_Tools.BootstrapLoader {
       if (ok) {
         // check answer
         this.LinAnswer = data[0];
-        if (0x55 == this.LinAnswer) {
+        if (BasicFrame.LinAck == this.LinAnswer) {
           this.LinAnswer = data[7];
-          ok = 0x55 == this.LinAnswer;
+          ok = BasicFrame.LinAck == this.LinAnswer;
         } else
           ok = false;
       }

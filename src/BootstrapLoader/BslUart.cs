@@ -132,9 +132,9 @@ namespace BSL_Tools.BootstrapLoader
       int i;
       // Descriptors go out 20 at a time: 30 frames produce calls at index 0 (20 frames) and at
       // index 20 (10 frames).
-      for (i = 0; i < UartFGen.FrameCount; i += 20)
+      for (i = 0; i < UartFGen.FrameCount; i += MaxUartFrameCount)
       {
-        int n = Math.Min(UartFGen.FrameCount - i, 20);
+        int n = Math.Min(UartFGen.FrameCount - i, MaxUartFrameCount);
         byte[] descr = UartFGen.GetFrameDescriptors(i, n);
 
         AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -146,9 +146,9 @@ namespace BSL_Tools.BootstrapLoader
 
       // Frame data goes out 7 frames at a time, independently of the descriptor batches: 30 frames
       // produce calls at 0, 7, 14, 21 and 28, the last carrying 2.
-      for (i = 0; i < UartFGen.FrameCount; i += 7)
+      for (i = 0; i < UartFGen.FrameCount; i += MaxFrameDataCount)
       {
-        int n = Math.Min(UartFGen.FrameCount - i, 7);
+        int n = Math.Min(UartFGen.FrameCount - i, MaxFrameDataCount);
         byte[] data = UartFGen.GetFrameData(i, n);
 
         AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -238,7 +238,7 @@ namespace BSL_Tools.BootstrapLoader
         {
           byte[] buf = UartFGen.GetFrameData(1 + 2 * i, 1);
           LinAnswer = buf[0];
-          if (buf[0] != 0x55)
+          if (buf[0] != FrameGenerator.BasicFrame.LinAck)
             return false;
 
           for (int j = 0; j < 0x80 && index < length; j++)
@@ -269,7 +269,7 @@ namespace BSL_Tools.BootstrapLoader
       // Index 1 is the response frame that follows the single request frame.
       byte[] buf = UartFGen.GetFrameData(1, 1);
       LinAnswer = buf[0];
-      if (buf[0] != 0x55)
+      if (buf[0] != FrameGenerator.BasicFrame.LinAck)
         return false;
 
       data = new byte[0x80];
@@ -332,7 +332,7 @@ namespace BSL_Tools.BootstrapLoader
 
       data = null;
       OutData = null;
-      if (page < 1 || page > 8)
+      if (page < 1 || page > Settings.BslConfiguration.Tp100PageCount)
         return false;
 
       OutData = new byte[128];
@@ -347,7 +347,7 @@ namespace BSL_Tools.BootstrapLoader
     {
       OutData = null;
       // data must be shorter than 128 bytes; Download100Tp checks the same bound again.
-      if (page < 1 || page > 8 || data.Length >= 128)
+      if (page < 1 || page > Settings.BslConfiguration.Tp100PageCount || data.Length >= 128)
         return false;
 
       return Download100Tp(page, data);
@@ -675,7 +675,7 @@ namespace BSL_Tools.BootstrapLoader
           // LinAnswer, and any value other than 0x55 turns the state to erroneus.
           LinAnswer = UartFGen.CheckSubscribers();
 
-          if (0x55 != LinAnswer)
+          if (FrameGenerator.BasicFrame.LinAck != LinAnswer)
             CurrentState = ScheduleState.erroneus;
         }
       }
@@ -741,9 +741,9 @@ namespace BSL_Tools.BootstrapLoader
         return false;
 
       // Descriptors are added 20 at a time, as in EraseRange.
-      for (int i = 0; i < UartFGen.FrameCount; i += 20)
+      for (int i = 0; i < UartFGen.FrameCount; i += MaxUartFrameCount)
       {
-        int k = Math.Min(UartFGen.FrameCount - i, 20);
+        int k = Math.Min(UartFGen.FrameCount - i, MaxUartFrameCount);
 
         if (!Xc.AddUartFrames(i, UartFGen.GetFrameDescriptors(i, k)))
           return false;
@@ -778,10 +778,10 @@ namespace BSL_Tools.BootstrapLoader
           // When the low byte of LastError is 0x31, the next byte becomes LinAnswer (0x5531 gives
           // 0x55); any other error sets it to 0xF7.
           uint err = Xc.LastError;
-          if ((err & 0xff) == 0x31)
+          if ((err & 0xff) == UsbComm.UC_NOT_ACK)
             LinAnswer = (byte)(err >> 8);
           else
-            LinAnswer = 0xf7;
+            LinAnswer = FrameGenerator.BasicFrame.LinTimeout;
           return false;
         }
         frameIndex += 2;
@@ -825,10 +825,10 @@ namespace BSL_Tools.BootstrapLoader
       if (!Xc.SendUartLongFrame(0, UartFGen.GetFrameData(0, 1)))
       {
         uint err = Xc.LastError;
-        if ((err & 0xff) == 0x31)
+        if ((err & 0xff) == UsbComm.UC_NOT_ACK)
           LinAnswer = (byte)(err >> 8);
         else
-          LinAnswer = 0xf7;
+          LinAnswer = FrameGenerator.BasicFrame.LinTimeout;
         return false;
       }
 
@@ -973,7 +973,7 @@ namespace BSL_Tools.BootstrapLoader
 
     private bool IsAck(byte b)
     {
-      return b == 0x55;
+      return b == FrameGenerator.BasicFrame.LinAck;
     }
 
     /// <summary>

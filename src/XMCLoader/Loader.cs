@@ -35,7 +35,7 @@ namespace XMCLoader
     public Loader()
     {
       PID = 129;
-      VID = 1600;
+      VID = XmcCommander.EvtelorVid;
 
       _hexFile = new HexFile();
       _hexFile.Type = BSL_Tools.HexFile.ContentType.XmcContent;
@@ -52,12 +52,12 @@ namespace XMCLoader
       if (_xc.IsReady())
         return true;
 
-      _xc.PID = 2576;
+      _xc.PID = XmcCommander.BslStickPid;
       bool createNew = false;
       bool ready = _xc.IsReady();
       if (!ready)
       {
-        _xc.PID = 2566;
+        _xc.PID = XmcCommander.BslTestStickPid;
         ready = _xc.IsReady();
       }
 
@@ -106,7 +106,7 @@ namespace XMCLoader
         return false;
       }
       _hexFile.PlaceHolder = 0xff;
-      _hexFile.Alignment = 256;
+      _hexFile.Alignment = XmcCommander.XMC_FLASH_PAGE_SIZE;
       _hexFile.Name = hexFile;
       if (!_hexFile.Load())
       {
@@ -171,7 +171,7 @@ namespace XMCLoader
         uint addr = _hexFile.LowestAddress;
         while (addr < _hexFile.HighestAddress)
         {
-          byte[] data = _hexFile.GetData(addr, 256);
+          byte[] data = _hexFile.GetData(addr, XmcCommander.XMC_FLASH_PAGE_SIZE);
 
           if (!_xc.Program(addr, data))
           {
@@ -287,14 +287,14 @@ namespace XMCLoader
           if (EnableLog) Console.Write("Erasing .");
           while (addr < lastAddress)
           {
-            if (!Erase(addr, 0x4000))
+            if (!Erase(addr, XmcCommander.XMC_FLASH_SECTOR_SIZE))
             {
               // cannot erase
               ok = false;
               break;
             }
             if (EnableLog) Console.Write(".");
-            addr += 0x4000;
+            addr += XmcCommander.XMC_FLASH_SECTOR_SIZE;
           }
 
           if (ok)
@@ -302,10 +302,10 @@ namespace XMCLoader
             if (EnableLog) Console.Write("\nProgramming .");
             System.Diagnostics.Trace.WriteLine("programming flash area...");
 
-            for (addr = 0; addr < firmwareData.Length; addr += 256)
+            for (addr = 0; addr < firmwareData.Length; addr += XmcCommander.XMC_FLASH_PAGE_SIZE)
             {
-              byte[] data = new byte[256];
-              for (int i = 0; i < 256; i++)
+              byte[] data = new byte[XmcCommander.XMC_FLASH_PAGE_SIZE];
+              for (int i = 0; i < XmcCommander.XMC_FLASH_PAGE_SIZE; i++)
               {
                 if ((addr + i) < firmwareData.Length)
                   data[i] = firmwareData[addr + i];
@@ -614,8 +614,8 @@ namespace XMCLoader
 
     private void StartBootloader()
     {
-      _xc.VID = 1600;
-      _xc.PID = 2576;
+      _xc.VID = XmcCommander.EvtelorVid;
+      _xc.PID = XmcCommander.BslStickPid;
       // bootloader is not running, start it
       Console.WriteLine("Bootloader is not running!");
       if (_xc.Open(1)) // device found increase timeout

@@ -14,7 +14,7 @@ namespace XMCLoader
             String fwName = "";
             uint crcPosition = 0xC000401C;
             uint pid = 0x81;
-            uint vid = 0x0640;
+            uint vid = XmcCommander.EvtelorVid;
             bool quietMode = false;
             bool noZip = false;
 
