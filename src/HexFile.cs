@@ -285,7 +285,7 @@ using static AppComponents;
         }
 
         /// <summary>
-        /// Decide type of content and determine crease and nac, nad 
+        /// Decide type of content and determine nac, nad 
         /// </summary>
         public void CheckForNacNad()
         {
@@ -306,7 +306,7 @@ using static AppComponents;
         }
 
         /// <summary>
-        /// Save cccupied programming regions in hex file
+        /// Save occupied programming regions in hex file
         /// </summary>
         public bool Save(UInt32 start, byte[] binary)
         {

@@ -31,7 +31,7 @@ namespace BSL_Tools
         };
 
         /// <summary>
-        /// Classes of it available frame schedule types.
+        /// Classes of the available frame schedule types.
         /// </summary>
         public enum ScheduleType
         {
@@ -113,12 +113,12 @@ namespace BSL_Tools
         #region Properties
 
         /// <summary>
-        /// Set the VID of thr device to be used.
+        /// Set the VID of the device to be used.
         /// </summary>
         public ushort VID { get; set; }
 
         /// <summary>
-        /// Set the PID of thr device to be used.
+        /// Set the PID of the device to be used.
         /// </summary>
         public ushort PID { get; set; }
 
@@ -133,7 +133,7 @@ namespace BSL_Tools
         public int Timeout { get; set; }
 
         /// <summary>
-        /// Available error code of last operation wit the is reset after getting.
+        /// Error code of the last operation, which is reset after getting it.
         /// </summary>
         public UInt32 LastError
         {
@@ -572,7 +572,7 @@ namespace BSL_Tools
         /// Program data to the flash memory.
         /// </summary>
         /// <param name="start">Start address. Must fit in the flash area and be a multiple of 256.</param>
-        /// <param name="binary">BMinary data to write. Must be a multiple of 256
+        /// <param name="binary">Binary data to write. Must be a multiple of 256
         /// Must be fully contained by the flash area.</param>
         /// <returns></returns>
         public bool Program(uint start, byte[] binary)
@@ -1514,7 +1514,7 @@ namespace BSL_Tools
 
         #endregion
 
-        #region Privat Methods to support the public functionality
+        #region Private Methods to support the public functionality
 
         /// <summary>
         /// Shut down the device on error occurrence after USB HW error.
@@ -1534,7 +1534,7 @@ namespace BSL_Tools
         /// <summary>
         /// Send a command to the device and wait for the response.
         /// </summary>
-        /// <param name="data">Command to send and resonse to be received.</param>
+        /// <param name="data">Command to send and response to be received.</param>
         /// <returns>True on success. See LastError on failure.</returns>
         private bool SendData(byte[] data)
         {

@@ -1151,7 +1151,7 @@ namespace BSL_Tools.BootstrapLoader
         {
             BslNormalLin bsl = new BslNormalLin(_xc);
             bool success = false;               // initialize to result false
-            uint response_timeout = 500;        // default response timeout
+            uint responseTimeout = 500;        // default response timeout
             LastErrorCode = 0;
             AppComponents.SetProgressValue(0);
 
@@ -1181,7 +1181,7 @@ namespace BSL_Tools.BootstrapLoader
                         }
                 case EraseMode.used:
                         {
-                            response_timeout = 1000;
+                            responseTimeout = 1000;
                             LogMessage("BSL erase", "used sectors", AppComponents.MessageColorInfo);
                             if (AppComponents.CommonDataViewModel.HexFile == null)
                             {
@@ -1204,7 +1204,7 @@ namespace BSL_Tools.BootstrapLoader
                                 if (success == true)
                                 {
                                     // wait for schedule completion
-                                    success = bsl.WaitForSchedule(response_timeout);
+                                    success = bsl.WaitForSchedule(responseTimeout);
                                 }
                                 LastErrorCode = bsl.LinAnswer;
                             }
@@ -1224,7 +1224,7 @@ namespace BSL_Tools.BootstrapLoader
             if (success == true)
             {
                 // wait for schedule completion
-                success = bsl.WaitForSchedule(response_timeout);
+                success = bsl.WaitForSchedule(responseTimeout);
             }
             LastErrorCode = bsl.LinAnswer;
             if (success == false)

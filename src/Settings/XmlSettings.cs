@@ -39,7 +39,7 @@ namespace BSL_Tools.Settings
                 }
                 else
                 {
-                    Console.WriteLine("XML error: " + e.Message, "BSL_Cmd - XML settings error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    Console.WriteLine("XML error: " + e.Message);
                     Environment.Exit(200);
                 }
             }

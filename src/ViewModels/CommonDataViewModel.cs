@@ -36,7 +36,7 @@ namespace BSL_Tools.ViewModels
         }
 
         // ------------------------------------------------
-        // Hex Fil Handling ...
+        // Hex File Handling ...
         public HexFile HexFile { get; set; }
 
         public bool DebugMode { get; set; }

@@ -597,17 +597,17 @@ namespace XMCLoader
       catch (UnauthorizedAccessException)
       {
         string message = "UnauthorizedAccessException, access is denied to the port" + _portText + ".";
-        Console.WriteLine(message, "COM Port Open Error");
+        Console.WriteLine(message);
       }
       catch (InvalidOperationException)
       {
         string message = "InvalidOperationException, the port " + _portText + " is already open.";
-        Console.WriteLine(message, "COM Port Open Error");
+        Console.WriteLine(message);
       }
       catch (Exception ex3)
       {
         string message = _portText + ": " + ex3.Message;
-        Console.WriteLine(message, "COM Port Open Error");
+        Console.WriteLine(message);
       }
       return success;
     }

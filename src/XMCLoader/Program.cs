@@ -1,6 +1,4 @@
 using System;
-using Microsoft.Win32.SafeHandles;
-using System.Runtime.InteropServices;
 using BSL_Tools;
 using System.IO;
 using SVN_INFO;
